@@ -1,0 +1,37 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Primitives;
+using Avalonia.Media;
+using Avalonia.Threading;
+using AvaloniaEdit;
+using AvaloniaEdit.CodeCompletion;
+using AvaloniaEdit.Document;
+using AvaloniaEdit.Editing;
+using AvaloniaEdit.Indentation;
+using AvaloniaEdit.Rendering;
+using Avalonia.Input;
+using Avalonia.Input.Platform;
+using AvaloniaEdit.Folding;
+using AvaloniaEdit.Utils;
+using HighlightingDefinition = AvaloniaEdit.Highlighting.IHighlightingDefinition;
+using Notas.Application.ViewModels;
+using Notas.Core.Models.Notes;
+using Notas.Desktop.Editor;
+
+namespace Notas.Desktop.Controls;
+
+/// <summary>
+/// Two choices with equal ParentId and CopyAttachments compare equal.
+/// </summary>
+public sealed record ImportFolderChoice(
+    string ParentId,
+    bool CopyAttachments);
+
+/// <summary>
+/// Value equality covers Start, Length and Style, so the same range with different styles counts as
+/// distinct spans.
+/// </summary>
+public sealed record MarkdownSyntaxSpan(
+    int Start,
+    int Length,
+    MarkdownStyle Style);

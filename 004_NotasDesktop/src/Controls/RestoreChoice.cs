@@ -1,0 +1,11 @@
+using Notas.Infrastructure;
+
+namespace Notas.Desktop.Controls;
+
+/// <summary>A visszaállításhoz választott cél és beállítások.</summary>
+public sealed record RestoreChoice(
+    RestoreDestination Destination,
+    bool PreBackup,
+    bool RestorePreferences = false,
+    string? ArchivePath = null,
+    BackupPreview? Preview = null);

@@ -1,0 +1,12 @@
+using System;
+using System.Threading.Tasks;
+namespace Notas.Desktop.Controls;
+public sealed record CardChoice(string Title, string Description, bool Enabled = true);
+public sealed record PaletteEntry(
+    string Label, string Kind, Func<Task> Execute, string Shortcut = "", string Glyph = "")
+{
+    /// <summary>
+    /// Replaces the record's member dump, e.g. Kind "File", Label "Open" gives "File · Open".
+    /// </summary>
+    public override string ToString() => Kind + " · " + Label;
+}
