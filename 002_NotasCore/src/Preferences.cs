@@ -28,6 +28,7 @@ public sealed record Preferences
     public double CardListWidth { get; init; } = 520;
     public double TextWidth { get; init; } = 720;
     public string EditorMode { get; init; } = "Editar";
+    public int ProofNumber { get; init; }
     /// <summary>
     /// Record equality compares this array by reference, so copies holding equal folder lists in
     /// different arrays are not equal.
