@@ -31,8 +31,8 @@ namespace CompiledAvaloniaXaml
         public static unsafe void bol(global::System.IServiceProvider e, global::Avalonia.Styling.Styles i)
         {
             // One context object carries the parent stack and target-property slot for every
-            // markup extension below. It must outlive the deferred resource factories, which
-            // receive it as their service provider.
+            // markup extension below. The deferred resource factories capture its parent stack and
+            // root object when registered; the Build_N methods get Avalonia's own deferred provider.
             XamlIlContext.Context<Avalonia.Styling.Styles> n = new XamlIlContext.Context<Avalonia.Styling.Styles>((global::System.IServiceProvider)e, new object[] { (object)(object)jy.ke.Singleton }, "avares://Wryli/Styles/Theme.axaml");
             n.RootObject = (object)i;
             n.IntermediateRoot = (object)i;
@@ -47,7 +47,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Controls.ResourceDictionary s1 = new global::Avalonia.Controls.ResourceDictionary();
             global::Avalonia.Controls.ResourceDictionary xr1 = (object)s1 as global::Avalonia.Controls.ResourceDictionary;
             global::Avalonia.Controls.ResourceDictionary w4 = s1;
-            // Reserves room for the three font entries added on 126-128. The palettes go into
+            // Reserves room for the three font entries added further down. The palettes go into
             // ThemeDictionaries, not into this dictionary's own entries.
             if (xr1 != null) { xr1.EnsureCapacity(xr1.Count + 3); }
             global::Avalonia.Controls.ResourceDictionary w5 = w4;
@@ -63,7 +63,7 @@ namespace CompiledAvaloniaXaml
             // 32 matches the number of AddDeferred calls that follow. If keys are added or
             // removed, update this hint; it only affects the initial allocation.
             if (xr2 != null) { xr2.EnsureCapacity(xr2.Count + 32); }
-            ((global::Avalonia.Controls.IThemeVariantProvider)(object)w7).Key = (object)global::Avalonia.Styling.ThemeVariant.Light;
+            ((global::Avalonia.Controls.IThemeVariantProvider)(object)w7).Key = global::Avalonia.Styling.ThemeVariant.Light;
             // Each entry is built only when it is first requested, through its own Build_N
             // factory. A key that is never looked up never creates its value.
             w7.AddDeferred((object)"Bg.Title", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_1, (global::System.IServiceProvider)n));
@@ -108,7 +108,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Controls.ResourceDictionary xr3 = (object)s3 as global::Avalonia.Controls.ResourceDictionary;
             global::Avalonia.Controls.ResourceDictionary w9 = s3;
             if (xr3 != null) { xr3.EnsureCapacity(xr3.Count + 32); }
-            ((global::Avalonia.Controls.IThemeVariantProvider)(object)w9).Key = (object)global::Avalonia.Styling.ThemeVariant.Dark;
+            ((global::Avalonia.Controls.IThemeVariantProvider)(object)w9).Key = global::Avalonia.Styling.ThemeVariant.Dark;
             // Same key order as the light set, with factories Build_33 to Build_64. Build_N for
             // the light key at position k is Build_(N+32) here, for example Bg.Title uses Build_1
             // in light and Build_33 in dark.
@@ -1988,12 +1988,12 @@ namespace CompiledAvaloniaXaml
             w360.Add((global::Avalonia.Styling.SetterBase)s224);
             n.PopParent();
             w355.Add((global::Avalonia.Styling.IStyle)s222);
-            // This closes the PushParent of the root Styles from line 36. The parent stack should
+            // This closes the PushParent of the root Styles at the top. The parent stack should
             // be empty after it.
             n.PopParent();
             // Styles is not a StyledElement, so this branch runs only if the root passed in is
             // one. The name scope is completed in either case.
-            global::Avalonia.StyledElement sd = id as global::Avalonia.StyledElement;
+            global::Avalonia.StyledElement sd = (object)id as global::Avalonia.StyledElement;
             global::Avalonia.StyledElement du = sd;
             if (sd != null)
                 NameScope.SetNameScope(du, n.AvaloniaNameScope);

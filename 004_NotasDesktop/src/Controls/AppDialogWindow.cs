@@ -17,7 +17,7 @@ public class AppDialogWindow : Window {
         Actions.Children.Add(control);
         return control;
     }
-    public static TextBlock Glyph(string glyph) => new() { Text = glyph, FontFamily = new("avares://Wryli/Assets/Fonts#lucide"), FontSize = 15, VerticalAlignment = VerticalAlignment.Center };
+    public static TextBlock Glyph(string glyph) => new() { Text = glyph, FontFamily = new("avares://Notas.Desktop/Assets/Fonts#lucide"), FontSize = 15, VerticalAlignment = VerticalAlignment.Center };
     private void Cancel_Click(object? sender, RoutedEventArgs e) => Close();
     private void Content_KeyDown(object? sender, KeyEventArgs e) { if (e.Key == Key.Escape) { Close(); e.Handled = true; } }
     /// <summary>

@@ -27,7 +27,7 @@ public static class AppMenu
         {
             Text = shortcut,
             FontSize = 11,
-            FontFamily = new FontFamily("avares://Quadetec/Assets/Fonts#IBM Plex Mono"),
+            FontFamily = new FontFamily("avares://Notas.Desktop/Assets/Fonts#IBM Plex Mono"),
             Margin = new Avalonia.Thickness(string.IsNullOrEmpty(shortcut) ? 0 : 12, 0, 0, 0),
             VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center
         };

@@ -65,7 +65,7 @@ public sealed class CommandPaletteWindow : AppDialogWindow
         row.Children.Add(label);
         var shortcut = new TextBlock
         {
-            Text = entry.Shortcut, FontFamily = new FontFamily("avares://Quadetec/Assets/Fonts#IBM Plex Mono"), FontSize = 11,
+            Text = entry.Shortcut, FontFamily = new FontFamily("avares://Notas.Desktop/Assets/Fonts#IBM Plex Mono"), FontSize = 11,
             VerticalAlignment = VerticalAlignment.Center
         };
         shortcut.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("Text.Tertiary"));
