@@ -66,7 +66,8 @@ public static class BackupPreferencesFile
             WeeklyBackup = current.WeeklyBackup,
             AutomaticTrashCleanup = current.AutomaticTrashCleanup,
             GlobalQuickNoteHotkey = current.GlobalQuickNoteHotkey,
-            TrayEnabled = current.TrayEnabled
+            TrayEnabled = current.TrayEnabled,
+            ProofNumber = current.ProofNumber
         };
 
     private static readonly JsonSerializerOptions Options = new()

@@ -85,6 +85,7 @@ public sealed class SettingsStore(string root)
         TextWidth = Bound(value.TextWidth, 400, 1200, 720),
         CardListWidth = Bound(value.CardListWidth, 234, 650, 520),
         EditorMode = value.EditorMode is "Editar" or "Dividir" or "Ler" ? value.EditorMode : "Editar",
+        ProofNumber = Math.Max(value.ProofNumber, 0),
         CollapsedFolders = value.CollapsedFolders?.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct().ToArray() ?? []
     };
 

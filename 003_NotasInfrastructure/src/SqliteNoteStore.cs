@@ -10,7 +10,7 @@ namespace Notas.Infrastructure;
 /// records), anexos/&lt;noteId&gt;/&lt;storedName&gt;, manifest.json and the session lock file.
 /// Times are stored as UTC ticks, so a note read back is equal to the one saved.
 /// </summary>
-public sealed class SqliteNoteStore : INoteStore
+public sealed partial class SqliteNoteStore : INoteStore
 {
     internal const string DatabaseName = "notas.db";
     internal const string SessionLockName = "sessao.lock";
@@ -132,8 +132,13 @@ public sealed class SqliteNoteStore : INoteStore
     /// </summary>
     public async Task SaveAsync(Note note)
     {
-        StorageNames.RequireSegment(note.Id);
         await using var connection = await OpenAsync();
+        await SaveNoteAsync(connection, note);
+    }
+
+    private static async Task SaveNoteAsync(SqliteConnection connection, Note note)
+    {
+        StorageNames.RequireSegment(note.Id);
         await ExecuteAsync(connection, $"""
             INSERT INTO notes({NoteColumns}) VALUES($id,$title,$markdown,$folder,$created,$updated,$favorite,$pinned,$deleted,$tags)
             ON CONFLICT(id) DO UPDATE SET title=excluded.title, markdown=excluded.markdown, folder_id=excluded.folder_id, created_at=excluded.created_at,
@@ -309,12 +314,15 @@ public sealed class SqliteNoteStore : INoteStore
         try
         {
             await using var connection = await OpenAsync();
-            await ExecuteAsync(connection, "INSERT INTO attachments(id,note_id,name,stored_name,size) VALUES($id,$note,$name,$stored,$size)",
-                ("$id", id), ("$note", noteId), ("$name", attachment.Name), ("$stored", attachment.StoredName), ("$size", attachment.Size));
+            await InsertAttachmentAsync(connection, noteId, attachment);
         }
         catch { File.Delete(target); throw; }
         return attachment;
     }
+
+    private static Task<int> InsertAttachmentAsync(SqliteConnection connection, string noteId, Attachment attachment) =>
+        ExecuteAsync(connection, "INSERT INTO attachments(id,note_id,name,stored_name,size) VALUES($id,$note,$name,$stored,$size)",
+            ("$id", attachment.Id), ("$note", noteId), ("$name", attachment.Name), ("$stored", attachment.StoredName), ("$size", attachment.Size));
 
     /// <summary>
     /// Refused while any anexos/ link in the note's current text resolves to the file.
@@ -347,8 +355,4 @@ public sealed class SqliteNoteStore : INoteStore
         await SaveAsync(draft);
         return draft;
     }
-
-    public Task<string> BackupAsync(string destination) => throw new NotImplementedException(); // pending #4
-    public Task<LibraryRestoreResult> RestoreBackupAsync(string archive, LibraryRestoreMode mode, bool preBackup = true, IProgress<RestoreProgress>? progress = null, CancellationToken cancellationToken = default) => throw new NotImplementedException(); // pending #4
-    public Task ExportAsync(IEnumerable<Note> notes, string destination) => throw new NotImplementedException(); // pending #4
 }

@@ -17,9 +17,9 @@ public sealed class InfrastructureRulesTests : IDisposable
     public void SettingsAreNormalisedAndAnUnreadableFileGivesDefaults()
     {
         var settings = new SettingsStore(root);
-        File.WriteAllText(Path.Combine(root, "settings.json"), """{"Theme":"Roxo","FontSize":40,"Width":100,"EditorMode":"Ler","CollapsedFolders":["a","a"," "]}""");
+        File.WriteAllText(Path.Combine(root, "settings.json"), """{"Theme":"Roxo","FontSize":40,"Width":100,"EditorMode":"Ler","ProofNumber":-3,"CollapsedFolders":["a","a"," "]}""");
         var loaded = settings.Load();
-        Assert.Equal(("Sistema", 24d, 720d, "Ler"), (loaded.Theme, loaded.FontSize, loaded.Width, loaded.EditorMode));
+        Assert.Equal(("Sistema", 24d, 720d, "Ler", 0), (loaded.Theme, loaded.FontSize, loaded.Width, loaded.EditorMode, loaded.ProofNumber));
         Assert.Equal(["a"], loaded.CollapsedFolders);
         File.WriteAllText(Path.Combine(root, "settings.json"), "{ quebrado");
         Assert.Equal(new Preferences(), settings.Load());
@@ -28,11 +28,11 @@ public sealed class InfrastructureRulesTests : IDisposable
     [Fact]
     public void MergeTakesAppearanceFromTheBackupAndKeepsMachineSettings()
     {
-        var snapshot = new Preferences { Theme = "Escuro", FontSize = 99, LibraryLocation = "/outra", WeeklyBackup = true, TrayEnabled = false };
-        var current = new Preferences { LibraryLocation = "/minha", AutomaticTrashCleanup = true };
+        var snapshot = new Preferences { Theme = "Escuro", FontSize = 99, LibraryLocation = "/outra", WeeklyBackup = true, TrayEnabled = false, ProofNumber = 9 };
+        var current = new Preferences { LibraryLocation = "/minha", AutomaticTrashCleanup = true, ProofNumber = 4 };
         var merged = BackupPreferencesFile.MergeAppearanceAndEditor(snapshot, current);
         Assert.Equal(("Escuro", 24d), (merged.Theme, merged.FontSize));
-        Assert.Equal(("/minha", false, true, true), (merged.LibraryLocation, merged.WeeklyBackup, merged.AutomaticTrashCleanup, merged.TrayEnabled));
+        Assert.Equal(("/minha", false, true, true, 4), (merged.LibraryLocation, merged.WeeklyBackup, merged.AutomaticTrashCleanup, merged.TrayEnabled, merged.ProofNumber));
     }
 
     [Fact]
