@@ -10,7 +10,6 @@ using AvaloniaEdit.Highlighting;
 using Notas.Application;
 using Notas.Core;
 using Notas.Desktop.Controls;
-using Notas.Desktop.Dialogs;
 using Notas.Desktop.ViewModels;
 using Notas.Infrastructure;
 
@@ -202,7 +201,7 @@ public partial class MainWindow
     /// Opens a note, or clears the editor when note is null. A reentrant call while one is in
     /// progress is dropped, not queued, and the list is disabled until the load finishes.
     /// </summary>
-    private async Task NoteSelect(Note? note)
+    private async Task OpenNote(Note? note)
     {
         var actualNote = note;
         if (this.selecting)

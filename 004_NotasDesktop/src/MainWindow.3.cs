@@ -21,8 +21,6 @@ using System.Text.RegularExpressions;
 using System.Linq;
 using Notas.Infrastructure;
 using Notas.Desktop.Controls;
-using Notas.Desktop.Editing;
-using Notas.Desktop.Wiki;
 using Notas.Application;
 using AvaloniaEdit.Document;
 using System.Threading;
@@ -35,8 +33,9 @@ public partial class MainWindow : Window
     private async Task<LibraryRestoreResult> RestoreLibraryAsync(string archive,LibraryRestoreMode mode,bool preBackup,bool restorePreferences)
     {
         if(restoringLibrary||closingPending)throw new InvalidOperationException("Outra operação está em andamento.");
-        // Preferences are only applied in merge mode; other modes reject the flag up front.
-        if(restorePreferences&&mode!=LibraryRestoreMode.MergeNewerWins)throw new ArgumentException("Adicionar notas não altera preferências.",nameof(restorePreferences));
+        // Preferences are only applied when replacing the library; adding notes rejects the flag
+        // up front.
+        if(restorePreferences&&mode!=LibraryRestoreMode.Replace)throw new ArgumentException("Adicionar notas não altera preferências.",nameof(restorePreferences));
         // Timers stop first so no autosave, preview, retry or automatic backup touches the library
         // while it is replaced. Workspace and commands stay disabled until the finally block
         // decides whether reopening succeeded.
@@ -71,7 +70,7 @@ public partial class MainWindow : Window
             Exception? inner=null;
             try
             {
-                result=await Task.Run(()=>library.RestoreDetailedAsync(archive,mode,restoreCancellation.Token,progress,preBackup));
+                result=await Task.Run(()=>vm.Store.RestoreBackupAsync(archive,mode,preBackup,progress,restoreCancellation.Token));
                 string preferenceMessage="Preferências atuais preservadas.";
                 if(restorePreferences)
                 {

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Automation;
 using Avalonia.Controls;
-using Avalonia.Controls.Shapes;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
@@ -54,7 +53,7 @@ public partial class MainWindow : Window
     private readonly string libraryLabel;
     private readonly AutomaticBackups automaticBackups;
     private readonly DispatcherTimer automaticBackupTimer;
-    private Task? automaticBackupTask;
+    private Task automaticBackupTask = Task.CompletedTask;
     private bool windowClosed;
     private string automaticBackupStatus = "Nenhum backup automático ainda";
     private string? lastAutomaticBackupWarning;

@@ -1,6 +1,8 @@
 using Avalonia.Automation;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
+using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
@@ -21,6 +23,28 @@ public sealed class CommandPaletteWindow : AppDialogWindow
     PaletteEntry[] filtered = Array.Empty<PaletteEntry>();
     PaletteEntry[] all = Array.Empty<PaletteEntry>();
     TextBlock empty = new();
+
+    /// <summary>
+    /// Lists the entries under a query box; the dialog's result is the chosen entry, or null.
+    /// </summary>
+    public CommandPaletteWindow(IEnumerable<PaletteEntry> entries, string title = "Comandos", double width = 560) : base(title, width)
+    {
+        all = entries.ToArray();
+        Query = new TextBox { Watermark = "Buscar ações, pastas e notas", MinHeight = 36, VerticalContentAlignment = VerticalAlignment.Center };
+        AutomationProperties.SetName(Query, "Buscar ações, pastas e notas");
+        Results = new ListBox { ItemTemplate = new FuncDataTemplate<PaletteEntry>(BuildEntry), MaxHeight = 420, Background = Brushes.Transparent };
+        AutomationProperties.SetName(Results, "Resultados");
+        empty.Text = "Nada encontrado.";
+        empty.Bind(TextBlock.ForegroundProperty, this.GetResourceObservable("Text.Tertiary"));
+        Body.Children.Add(Query);
+        Body.Children.Add(Results);
+        Body.Children.Add(empty);
+        Query.TextChanged += OnQueryChanged;
+        Opened += FocusQuery;
+        // Tunnelling sees Up, Down and Enter before the query box and the list handle them.
+        AddHandler(KeyDownEvent, OnKeyDown, RoutingStrategies.Tunnel);
+        Refresh();
+    }
 
     void FocusQuery(object? _, EventArgs __) => Dispatcher.UIThread.Post(() => Query.Focus());
     void FocusQuery() => Query.Focus();

@@ -126,7 +126,7 @@ public sealed class ImportFolderWindow : AppDialogWindow
             TextWrapping = TextWrapping.Wrap,
             FontSize = 12
         });
-        AddAction("Cancelar", Close, cancel: false);
+        AddAction("Cancelar", Close, false);
         AddAction("Importar documentos", () => Close(new ImportFolderChoice(
             string.IsNullOrEmpty((destination.SelectedItem as Folder)?.Id) ? null : ((Folder)destination.SelectedItem!).Id,
             attachments.IsChecked == true)), primary: true);
@@ -204,12 +204,12 @@ public sealed class ImportOptionsWindow : AppDialogWindow
         Body.Children.Add(new TextBlock { Text = "Importar para", FontSize = 12, FontWeight = FontWeight.SemiBold });
         Body.Children.Add(Destination);
         Body.Children.Add(new TextBlock { Text = "Quando o título já existir", FontSize = 12, FontWeight = FontWeight.SemiBold });
-        Conflicts = new ChoiceCards("Política de conflitos", new(new[]
+        Conflicts = new ChoiceCards("Política de conflitos", new[]
         {
             new CardChoice("Manter ambas", "Cria uma nova nota, sem alterar a existente.", true),
             new CardChoice("Substituir a existente", "Pré-backup antes de importar; recusa títulos ambíguos.", true),
             new CardChoice("Ignorar arquivo", "Não importa um título já existente nesta pasta.", true)
-        }), 0, true);
+        }, 0, true);
         Body.Children.Add(Conflicts);
         Body.Children.Add(CopyAttachments);
         Body.Children.Add(new TextBlock
@@ -217,7 +217,7 @@ public sealed class ImportOptionsWindow : AppDialogWindow
             Text = "Originais não são alterados. Anexos devem estar dentro da pasta do Markdown. Links locais não garantem arquivos válidos; ausentes/rejeitados e erros aparecem no relatório. A prévia não reserva títulos.",
             TextWrapping = TextWrapping.Wrap, FontSize = 12
         });
-        var cancel = AddAction("Cancelar", () => Close(), cancel: false);
+        var cancel = AddAction("Cancelar", () => Close(), false);
         AddAction($"Importar {files.Length} arquivos", () => Close(new ImportOptions(
             string.IsNullOrEmpty((Destination.SelectedItem as Folder)?.Id) ? null : ((Folder)Destination.SelectedItem!).Id,
             (ImportConflictPolicy)Conflicts.SelectedIndex, CopyAttachments.IsChecked == true)), primary: true);

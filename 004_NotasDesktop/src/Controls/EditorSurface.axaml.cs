@@ -14,9 +14,6 @@ using Avalonia.Input.Platform;
 using AvaloniaEdit.Folding;
 using AvaloniaEdit.Utils;
 using HighlightingDefinition = AvaloniaEdit.Highlighting.IHighlightingDefinition;
-using Notas.Application.ViewModels;
-using Notas.Core.Models.Notes;
-using Notas.Desktop.Editor;
 
 namespace Notas.Desktop.Controls;
 
@@ -24,7 +21,7 @@ namespace Notas.Desktop.Controls;
 /// Two choices with equal ParentId and CopyAttachments compare equal.
 /// </summary>
 public sealed record ImportFolderChoice(
-    string ParentId,
+    string? ParentId,
     bool CopyAttachments);
 
 /// <summary>

@@ -19,6 +19,8 @@ public sealed class ExportOptionsWindow : AppDialogWindow
     public ToggleSwitch Attachments { get; } = new() { IsChecked = true, Content = "Incluir anexos", OnContent = "", OffContent = "" };
     public ToggleSwitch PreserveFolders { get; } = new() { IsChecked = true, Content = "Manter a estrutura de pastas", OnContent = "", OffContent = "" };
     public string? Destination { get; private set; }
+    public Button ChooseDestination { get; }
+    public Button Confirm { get; }
 
     public ExportOptionsWindow(ExportScope[] scopes, Func<Task<string?>> choose) : base("Exportar como Markdown", 520)
     {

@@ -10,7 +10,11 @@ namespace Notas.Desktop.Controls;
 
 public partial class SearchView : UserControl
 {
-    public SearchView() => InitializeComponent();
+    public SearchView()
+    {
+        InitializeComponent();
+        AddHandler(KeyDownEvent, KeyInvoked, RoutingStrategies.Tunnel);
+    }
 
     public SearchViewModel Model => (SearchViewModel)DataContext!;
     public event System.Action? CloseRequested;
