@@ -16,7 +16,7 @@ public partial class MainWindow
     /// <summary>Opens the note picked in the list when exactly one is selected.</summary>
     private async void NoteList_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
-        if (selecting || NoteList.SelectedItems?.Count != 1 || vm.SelectedRow?.Note is not { } note || note.Id == vm.Current?.Id) return;
+        if (selecting || NoteList.SelectedItems?.Count != 1 || NoteList.SelectedItem is not NoteListRow { Note: { } note } || note.Id == vm.Current?.Id) return;
         await Guard(() => OpenNote(note));
     }
 

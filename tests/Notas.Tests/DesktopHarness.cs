@@ -1,0 +1,49 @@
+using Avalonia;
+using Avalonia.Headless;
+using Notas.Core;
+using Notas.Desktop;
+using Notas.Desktop.ViewModels;
+using Notas.Infrastructure;
+
+[assembly: AvaloniaTestApplication(typeof(Notas.Tests.DesktopHarness))]
+
+namespace Notas.Tests;
+
+/// <summary>
+/// Runs the desktop App headless with Skia, so text is laid out with the embedded fonts, and opens
+/// a MainWindow on a temporary library (settings beside it) through the App's own start path.
+/// </summary>
+public sealed class DesktopHarness : IAsyncDisposable
+{
+    public static AppBuilder BuildAvaloniaApp() =>
+        AppBuilder.Configure<App>().UseSkia().UseHeadless(new AvaloniaHeadlessPlatformOptions { UseHeadlessDrawing = false });
+
+    public string Root { get; } = Path.Combine(Path.GetTempPath(), "notas-test-" + Guid.NewGuid().ToString("N"));
+    public string Library => Path.Combine(Root, "biblioteca");
+    public SettingsStore Settings { get; }
+    public MainWindow Window { get; private set; } = null!;
+    public MainViewModel Model => (MainViewModel)Window.DataContext!;
+
+    DesktopHarness() => Settings = new SettingsStore(Root);
+
+    /// <summary>Opens and shows the window once its library is loaded; preferences are saved first.</summary>
+    public static async Task<DesktopHarness> OpenAsync(Preferences? preferences = null)
+    {
+        var harness = new DesktopHarness();
+        if (preferences is not null) harness.Settings.Save(preferences);
+        harness.Window = await App.OpenAsync(harness.Library, harness.Settings);
+        harness.Window.Show();
+        await harness.Window.Starting;
+        return harness;
+    }
+
+    /// <summary>Closes the window through its closing flow, then deletes the folder.</summary>
+    public async ValueTask DisposeAsync()
+    {
+        var closed = new TaskCompletionSource();
+        Window.Closed += (_, _) => closed.TrySetResult();
+        Window.Close();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Directory.Delete(Root, true);
+    }
+}
