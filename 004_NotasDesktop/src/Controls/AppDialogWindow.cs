@@ -36,8 +36,8 @@ public class AppDialogWindow : Window {
         header.Children.Add(close);
         // Without a system title bar the header is where the dialog is dragged.
         header.PointerPressed += (_, e) => BeginMoveDrag(e);
-        Body = new StackPanel { Spacing = 12 };
-        BodyScroll = new ScrollViewer { Content = Body, Padding = new(20, 8) };
+        Body = new StackPanel { Spacing = 12, Margin = new(20, 8) };
+        BodyScroll = new ScrollViewer { Content = Body };
         Actions = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8, HorizontalAlignment = HorizontalAlignment.Right, Margin = new(20, 12, 20, 18) };
         var layout = new DockPanel();
         DockPanel.SetDock(header, Dock.Top);
