@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Media;
 using Avalonia.Styling;
-using Notas.Application;
 using Notas.Infrastructure;
 
 namespace Notas.Desktop;
@@ -48,12 +47,6 @@ public partial class MainWindow
 
     // The names below are used by RestoreFromBackupAsync (GAPS.md decision 6).
     private enum WindowStartupState { NoLibrary } // pending #11
-
-    private sealed class LibraryRuntime(string path, SettingsStore settings) : IAsyncDisposable // pending #11
-    {
-        public INoteStore Store { get; } = new SqliteNoteStore(path, true);
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
-    }
 
     private static class Vm // pending #11
     {
