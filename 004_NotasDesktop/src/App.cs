@@ -38,7 +38,7 @@ public sealed class App : Avalonia.Application
         var at = Array.IndexOf(args, "--capture");
         var capture = at >= 0 && at + 1 < args.Length ? Path.GetFullPath(args[at + 1]) : null;
         var root = capture is null
-            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Notas")
+            ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Notas")
             : Path.Combine(Path.GetTempPath(), "landing-capture-" + Guid.NewGuid().ToString("N")[..8]);
         var settings = new SettingsStore(root);
         var library = (capture is null ? settings.Load().LibraryLocation : null) ?? Path.Combine(root, "biblioteca");
