@@ -33,4 +33,7 @@ public partial class MainWindow
     private Task ImportFilesAsync() => Task.CompletedTask; // pending #10
 
     private Task ImportExportedFolderAsync() => Task.CompletedTask; // pending #10
+
+    /// <summary>The export dialog, scoped to folderId when given (the folder tree's export).</summary>
+    private Task ExportAsync(string? folderId) => Task.CompletedTask; // pending #10
 }

@@ -43,6 +43,8 @@ public sealed partial class MainViewModel(INoteStore store) : ObservableObject
     public Note[] LastRemovedNotes { get; set; } = [];
     /// <summary>True when that last action restored notes from the trash.</summary>
     public bool UndoRestores { get; set; }
+    /// <summary>Awaited at the end of each refresh, so the library column follows the store.</summary>
+    public event Func<Task>? Refreshed;
 
     // The list selects rows and the window works with notes, so each follows the other.
     partial void OnSelectedRowChanged(NoteListRow? value)
@@ -71,6 +73,7 @@ public sealed partial class MainViewModel(INoteStore store) : ObservableObject
             _ => await Store.GetNotesAsync()
         };
         ApplyFilter();
+        if (Refreshed is { } refreshed) await refreshed();
     }
 
     /// <summary>
