@@ -43,6 +43,8 @@ public sealed partial class MainViewModel(INoteStore store) : ObservableObject
     public Note[] LastRemovedNotes { get; set; } = [];
     /// <summary>True when that last action restored notes from the trash.</summary>
     public bool UndoRestores { get; set; }
+    /// <summary>The list order within the pinned and other notes: "updated" (the store's, last edited first), "created" (newest first) or "title".</summary>
+    public string SortOrder { get; set; } = "updated";
 
     // The list selects rows and the window works with notes, so each follows the other.
     partial void OnSelectedRowChanged(NoteListRow? value)
@@ -83,10 +85,12 @@ public sealed partial class MainViewModel(INoteStore store) : ObservableObject
         var notes = contextNotes
             .Where(note => TagFilter is null || note.Tags?.Contains(TagFilter, StringComparer.OrdinalIgnoreCase) == true)
             .Where(note => terms.All(term => SearchText.FindTerms(note.Title, term).Count > 0 || SearchText.FindTerms(note.Markdown, term).Count > 0))
-            // Pinned notes lead outside the trash; the store's order is kept otherwise.
+            .OrderBy(note => SortOrder == "title" ? note.DisplayTitle : "", StringComparer.CurrentCultureIgnoreCase)
+            .ThenByDescending(note => SortOrder == "created" ? note.CreatedAt : default)
+            // Pinned notes lead outside the trash; the sort order is kept otherwise.
             .OrderBy(note => !Trash && !note.Pinned)
             .ToArray();
-        var selectedId = Selected?.Id;
+        var selectedId = Selected?.Id ?? Current?.Id;
         var now = DateTimeOffset.Now;
         Notes.Clear();
         Rows.Clear();
