@@ -57,11 +57,11 @@ public partial class MainWindow : Window
         // library is never chosen as the target.
         return parent==null?null:Path.Combine(parent,"Notas-biblioteca-"+DateTime.Now.ToString("yyyyMMdd-HHmmss")+"-"+Guid.NewGuid().ToString("N")[..8]);
     }
-    async Task ChangeLibraryLocationAsync()
+    internal async Task ChangeLibraryLocationAsync(string? destination=null)
     {
         var sqlite=vm.Store as SqliteNoteStore;
         if(sqlite==null||!await vm.FlushLatestAsync())return;
-        var destination=await PickPreferredLocationParentAsync();
+        destination??=await PickPreferredLocationParentAsync();
         if(destination==null)return;
         if(!await Dialog("Alterar local da biblioteca",new TextBlock{Text="Uma cópia será validada antes de usar o novo local. A biblioteca antiga e rascunhos serão preservados. Feche outras janelas desta biblioteca.\n\n"+destination,TextWrapping=TextWrapping.Wrap},"Copiar e alterar"))return;
         restoringLibrary=true;Workspace.IsEnabled=false;CommandsButton.IsEnabled=false;
@@ -97,12 +97,12 @@ public partial class MainWindow : Window
             }
         }
     }
-    public async Task RestoreFromBackupAsync()
+    public async Task RestoreFromBackupAsync(string? chosenArchive=null)
     {
         if(restoringLibrary)return;
         if(vm.Store is not SqliteNoteStore sqlite)return;
-        var picked=await StorageProvider.OpenFilePickerAsync(new(){Title="Escolher backup do Wryli",FileTypeFilter=new[]{new FilePickerFileType("Backup ZIP"){Patterns=new[]{"*.zip"}}}});
-        var archive=picked.FirstOrDefault()?.TryGetLocalPath();
+        var picked=chosenArchive!=null?Array.Empty<IStorageFile>():await StorageProvider.OpenFilePickerAsync(new(){Title="Escolher backup do Notas",FileTypeFilter=new[]{new FilePickerFileType("Backup ZIP"){Patterns=new[]{"*.zip"}}}});
+        var archive=chosenArchive??picked.FirstOrDefault()?.TryGetLocalPath();
         if(archive==null)return;
         var destination=await PickPreferredLocationParentAsync();
         if(destination==null)return;
@@ -141,11 +141,11 @@ public partial class MainWindow : Window
             replaced=libraryRuntime;libraryRuntime=runtime;librarySession=null;restoringLibrary=false;
             Workspace.IsEnabled=true;CommandsButton.IsEnabled=true;
             automaticBackupTimer.Start();retryTimer.Start();
-            await Guard(ApplyFromInputs);await OpenFirstFeedNoteAsync();
+            await Guard(()=>{ApplyPreferences();return Task.CompletedTask;});await OpenNote(vm.Notes.FirstOrDefault());
             // Sets the saved baseline to the freshly opened text so the restored note does not
             // look edited.
-            savedText=vm.Editor?.Text??"";savedBodyHash??=Vm.Hash(savedText);
-            ApplyCurrentContext(vm.Editor?.Text??"");
+            savedText=Editor.Text??"";savedBodyHash??=Vm.Hash(savedText);
+            UpdateHeader();RenderPreview();
             if(replaced!=null)await replaced.DisposeAsync();
             ShowToast("Biblioteca restaurada.");
             _=SafetyAsync("canary");

@@ -15,4 +15,16 @@ public partial class MainWindow
     }
 
     private Task Capture(string name, double scale = 1) => Task.CompletedTask; // pending #12
+
+    /// <summary>Shows or removes the tray icon as preferences.TrayEnabled says.</summary>
+    private void ApplyTray()
+    {
+        // pending #12
+    }
+
+    /// <summary>Registers or drops the global quick-note hotkey as preferences.GlobalQuickNoteHotkey says.</summary>
+    private void ApplyGlobalHotkey()
+    {
+        // pending #12
+    }
 }

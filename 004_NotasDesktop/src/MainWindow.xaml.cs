@@ -51,7 +51,7 @@ public partial class MainWindow : Window
     private bool openingSearch;
     private bool closingPending;
     private readonly string libraryLabel;
-    private readonly AutomaticBackups automaticBackups;
+    private AutomaticBackups automaticBackups;
     private readonly DispatcherTimer automaticBackupTimer;
     private Task automaticBackupTask = Task.CompletedTask;
     private bool windowClosed;

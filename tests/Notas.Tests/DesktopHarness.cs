@@ -21,7 +21,8 @@ public sealed class DesktopHarness : IAsyncDisposable
     public string Root { get; } = Path.Combine(Path.GetTempPath(), "notas-test-" + Guid.NewGuid().ToString("N"));
     public string Library => Path.Combine(Root, "biblioteca");
     public SettingsStore Settings { get; }
-    public MainWindow Window { get; private set; } = null!;
+    /// <summary>The window the harness closes at the end; a test that switches windows points it at the new one.</summary>
+    public MainWindow Window { get; set; } = null!;
     public MainViewModel Model => (MainViewModel)Window.DataContext!;
 
     DesktopHarness() => Settings = new SettingsStore(Root);

@@ -8,4 +8,5 @@ public sealed record RestoreChoice(
     bool PreBackup,
     bool RestorePreferences = false,
     string? ArchivePath = null,
-    BackupPreview? Preview = null);
+    BackupPreview? Preview = null,
+    Notas.Core.LibraryRestoreMode Mode = Notas.Core.LibraryRestoreMode.Add);

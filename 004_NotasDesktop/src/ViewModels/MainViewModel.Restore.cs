@@ -1,12 +1,40 @@
-using AvaloniaEdit.Document;
 using Notas.Application;
 
 namespace Notas.Desktop.ViewModels;
 
-/// <summary>Names RestoreFromBackupAsync uses (issue #11, GAPS.md decision 6).</summary>
+/// <summary>Switching the window to another library (issue #11, GAPS.md decision 6).</summary>
 public sealed partial class MainViewModel
 {
-    public TextDocument? Editor => null; // pending #11
+    /// <summary>
+    /// Points the view model at another library once the open note's edits are saved: the open note
+    /// is closed, the list goes back to all notes unless keepContext, and the new library's notes
+    /// are listed. Store raises a change so the window's other users of the library follow it.
+    /// </summary>
+    public async Task SwitchStoreAsync(INoteStore next, bool keepContext)
+    {
+        if (!await FlushLatestAsync()) throw new IOException("As alterações abertas não foram salvas; a biblioteca não foi trocada.");
+        await OpenAsync(null);
+        await next.InitializeAsync();
+        Store = next;
+        OnPropertyChanged(nameof(Store));
+        if (!keepContext)
+        {
+            Context = "all";
+            ContextId = null;
+            ListTitle = "Todas as notas";
+            Filter = "";
+            TagFilter = null;
+        }
+        await RefreshAsync();
+    }
+}
 
-    public Task SwitchStoreAsync(INoteStore next, bool reload) => Task.CompletedTask; // pending #11
+public sealed partial class SearchViewModel
+{
+    /// <summary>Searches another library from now on; results of the old one are dropped.</summary>
+    public void SwitchStore(INoteStore next)
+    {
+        _store = next;
+        Results.Clear();
+    }
 }
