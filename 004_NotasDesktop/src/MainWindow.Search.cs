@@ -85,6 +85,7 @@ public partial class MainWindow
         var none = new RoutedEventArgs();
         var entries = new List<PaletteEntry> { new("Nova nota", "Ação", Guarded(() => NewNoteAsync(MainViewModel.BlankTemplate)), "Ctrl+N", "\uE176") };
         entries.AddRange(NoteTemplates.All.Select(template => new PaletteEntry("Nova nota: " + template.Name, "Ação", Guarded(() => NewNoteAsync(template.Id)), "", "\uE0CD")));
+        entries.Add(Command("Nota rápida", "", "\uE303", OpenQuickNote));
         entries.AddRange(
         [
             new("Pesquisar em todas as notas", "Ação", Guarded(ShowSearchAsync), "Ctrl+Shift+F", "\uE155"),

@@ -41,10 +41,14 @@ public sealed class DesktopHarness : IAsyncDisposable
     /// <summary>Closes the window through its closing flow, then deletes the folder.</summary>
     public async ValueTask DisposeAsync()
     {
-        var closed = new TaskCompletionSource();
-        Window.Closed += (_, _) => closed.TrySetResult();
-        Window.Close();
-        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        // A test may have closed the window itself.
+        if (Window.IsVisible)
+        {
+            var closed = new TaskCompletionSource();
+            Window.Closed += (_, _) => closed.TrySetResult();
+            Window.Close();
+            await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        }
         Directory.Delete(Root, true);
     }
 }
