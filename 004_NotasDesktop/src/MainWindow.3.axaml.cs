@@ -152,6 +152,7 @@ public partial class MainWindow
         }
         if (control && e.Key == Key.D2)
         {
+            if (e.KeyModifiers.HasFlag(KeyModifiers.Alt)) this.Prefix("## "); else
             this.SetMode("Dividir");
             e.Handled = true;
             return;

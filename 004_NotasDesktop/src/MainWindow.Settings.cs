@@ -30,6 +30,7 @@ public partial class MainWindow
         };
         Editor.FontSize = preferences.FontSize;
         Editor.WordWrap = preferences.WordWrap;
+        highlighting.Enabled = preferences.Highlight; Editor.TextArea.TextView.Redraw();
         NoteBrowser.SetTrashPolicy(preferences.AutomaticTrashCleanup);
         BuildToolbar();
         UpdateLayoutMode();

@@ -40,6 +40,8 @@ public sealed class DesktopHarness : IAsyncDisposable
     /// <summary>Closes the window through its closing flow, then deletes the folder.</summary>
     public async ValueTask DisposeAsync()
     {
+        // A test that closed the window itself leaves only the folder.
+        if (!Window.IsVisible) { Directory.Delete(Root, true); return; }
         var closed = new TaskCompletionSource();
         Window.Closed += (_, _) => closed.TrySetResult();
         Window.Close();

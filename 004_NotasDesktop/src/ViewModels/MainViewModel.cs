@@ -104,11 +104,12 @@ public sealed partial class MainViewModel(INoteStore store) : ObservableObject
     }
 
     /// <summary>Makes note the open note (or none) and loads its text.</summary>
-    public Task OpenAsync(Note? note)
+    public async Task OpenAsync(Note? note)
     {
+        // The open note's latest text is saved first; while it can't be, the note stays open.
+        if (!await FlushLatestAsync()) throw new IOException("As alterações da nota aberta ainda não foram salvas.");
         Current = note;
         Body = note?.Markdown ?? "";
-        return Task.CompletedTask;
     }
 
     /// <summary>
