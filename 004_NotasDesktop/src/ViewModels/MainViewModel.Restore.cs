@@ -16,6 +16,8 @@ public sealed partial class MainViewModel
         await OpenAsync(null);
         await next.InitializeAsync();
         Store = next;
+        // Drafts go to the recovery folder beside the new library.
+        journal = null;
         OnPropertyChanged(nameof(Store));
         if (!keepContext)
         {
