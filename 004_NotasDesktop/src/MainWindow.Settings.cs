@@ -68,9 +68,7 @@ public partial class MainWindow
         };
         Editor.FontSize = preferences.FontSize;
         Editor.WordWrap = preferences.WordWrap;
-        var transformers = Editor.TextArea.TextView.LineTransformers;
-        if (!preferences.Highlight) transformers.Remove(highlighting);
-        else if (!transformers.Contains(highlighting)) transformers.Insert(0, highlighting);
+        highlighting.Enabled = preferences.Highlight;
         Editor.TextArea.TextView.Redraw();
         // The whole window content is scaled, so every pane, font and hit area grows together.
         if (scaledShell is null && Content is Control shell)

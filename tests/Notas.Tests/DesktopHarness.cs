@@ -41,14 +41,12 @@ public sealed class DesktopHarness : IAsyncDisposable
     /// <summary>Closes the window through its closing flow, then deletes the folder.</summary>
     public async ValueTask DisposeAsync()
     {
-        // A test may have closed the window itself.
-        if (Window.IsVisible)
-        {
-            var closed = new TaskCompletionSource();
-            Window.Closed += (_, _) => closed.TrySetResult();
-            Window.Close();
-            await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
-        }
+        // A test that closed the window itself leaves only the folder.
+        if (!Window.IsVisible) { Directory.Delete(Root, true); return; }
+        var closed = new TaskCompletionSource();
+        Window.Closed += (_, _) => closed.TrySetResult();
+        Window.Close();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
         Directory.Delete(Root, true);
     }
 }
