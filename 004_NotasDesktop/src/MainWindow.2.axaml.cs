@@ -29,11 +29,11 @@ public partial class MainWindow : Window
 
     static EventHandler<RoutedEventArgs> OpenMarkdownOnClick(string path)=>(_,_)=>MarkdownView.Open(path);
 
-    async void RemoveAttachment(Attachment file)=>await Guard(async()=>{
+    Task RemoveAttachmentAsync(Attachment file)=>Guard(async()=>{
         if(vm.Current==null)return;
         if(!await vm.FlushLatestAsync())return;
         bool ok=await Dialog("Remover anexo?",new TextBlock{Text="O arquivo será excluído permanentemente. A remoção será recusada se o texto atual ainda o utilizar. Versões antigas guardam o texto, mas não recuperam anexos removidos.",TextWrapping=TextWrapping.Wrap},"Excluir anexo");if(!ok)return;
-        await vm.Store.RemoveAttachmentAsync(vm.Current.Id,file.Id);await LoadAttachments();ShowToast("Anexo removido.");
+        await vm.Store.RemoveAttachmentAsync(vm.Current.Id,file.Id);await vm.RefreshAsync();await LoadAttachments();ShowToast("Anexo removido.");
     });
     async void Undo(object? s,RoutedEventArgs e)
     {

@@ -63,7 +63,7 @@ public partial class MainWindow : Window
         if(choice=="files")await ImportFilesAsync();
         else if(choice=="folder")await ImportExportedFolderAsync();
     }
-    async Task RenderAttachmentsAsync()
+    async Task LoadAttachments()
     {
         AttachmentsList.Children.Clear();
         AttachmentsList.Children.Add(new TextBlock{Text="Anexos desta nota",FontWeight=FontWeight.SemiBold});
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
             AutomationProperties.SetName(open,"Abrir anexo "+file.Name);
             // The path is captured per row so each Abrir opens its own stored file.
             var path=Path.Combine(vm.Store.LibraryPath,"anexos",vm.Current.Id,file.StoredName);
-            open.Click+=(_,_)=>MarkdownView.Open(path);
+            open.Click+=async(_,_)=>await Guard(()=>Task.Run(()=>MarkdownView.Open(path)));
             Grid.SetColumn(open,2);
             row.Children.Add(open);
             // Attachments of trashed notes are listed but can't be removed.

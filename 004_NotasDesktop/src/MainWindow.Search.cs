@@ -102,6 +102,7 @@ public partial class MainWindow
             Command("Anexos desta nota", "", "\uE131", () => ToggleAttachments(this, none)),
             new(vm.Trash ? "Restaurar da lixeira" : "Mover para a lixeira", "Ação", Guarded(TrashOrRestore), "Delete", vm.Trash ? "\uE2CD" : "\uE18E"),
             new("Importar documentos…", "Ação", Guarded(ImportDocumentsAsync), "", "\uE22F"),
+            new("Exportar como Markdown…", "Ação", Guarded(() => ExportAsync(null)), "", "\uE31B"),
             Command("Configurações", "Ctrl+,", "\uE158", () => OpenSettings(this, none)),
             Context("all", "Todas as notas", "\uE0D3"),
             Context("trash", "Lixeira", "\uE18E")
