@@ -150,9 +150,17 @@ public partial class MainWindow
             e.Handled = true;
             return;
         }
+        // Ctrl+Alt+2 is the heading shortcut the toolbar names; like the other formatting keys it
+        // acts only with focus in the editor.
+        if (control && e.KeyModifiers.HasFlag(KeyModifiers.Alt) && e.Key == Key.D2)
+        {
+            if (this.Editor.IsKeyboardFocusWithin)
+                this.Prefix("## ");
+            e.Handled = true;
+            return;
+        }
         if (control && e.Key == Key.D2)
         {
-            if (e.KeyModifiers.HasFlag(KeyModifiers.Alt)) this.Prefix("## "); else
             this.SetMode("Dividir");
             e.Handled = true;
             return;

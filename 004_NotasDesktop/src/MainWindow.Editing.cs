@@ -12,7 +12,7 @@ using Notas.Infrastructure;
 
 namespace Notas.Desktop;
 
-/// <summary>Writing notes: open, edit, autosave, modes and preview, find in note (issue #6).</summary>
+/// <summary>Writing notes: open, edit, autosave, modes and preview, find in note.</summary>
 public partial class MainWindow
 {
     private IReadOnlyList<TextMatch> editorMatches = [];
@@ -42,14 +42,18 @@ public partial class MainWindow
         templates.Items.Add(AppMenu.Item("Nota em branco", "\uE0D0", Guarded(() => NewNoteAsync(MainViewModel.BlankTemplate)), "Ctrl+N"));
         foreach (var template in NoteTemplates.All)
             templates.Items.Add(AppMenu.Item(template.Name, "\uE207", Guarded(() => NewNoteAsync(template.Id))));
+        templates.Closed += (_, _) => CloseLibraryDrawer();
         TemplatesButton.ContextMenu = templates;
     }
 
-    /// <summary>Opens the note picked in the list when exactly one is selected.</summary>
-    private async void NoteList_SelectionChanged(object? sender, SelectionChangedEventArgs e)
+    /// <summary>
+    /// Opens the note picked in the list when exactly one is selected. Opening saves the previous
+    /// note, which rebuilds the rows, so it runs once the list has finished this selection change.
+    /// </summary>
+    private void NoteList_SelectionChanged(object? sender, SelectionChangedEventArgs e)
     {
         if (selecting || NoteList.SelectedItems?.Count != 1 || NoteList.SelectedItem is not NoteListRow { Note: { } note } || note.Id == vm.Current?.Id) return;
-        await Guard(() => OpenNote(note));
+        Dispatcher.UIThread.Post(async () => await Guard(() => OpenNote(note)));
     }
 
     private async void NewNote(object? sender, RoutedEventArgs e) => await Guard(() => NewNoteAsync(MainViewModel.BlankTemplate));
@@ -160,6 +164,7 @@ public partial class MainWindow
     {
         ToastText.Text = message;
         ToastPanel.IsVisible = true;
+        ToastUndo.IsVisible = false;
         var generation = ++toastGeneration;
         DispatcherTimer.RunOnce(() =>
         {
@@ -177,7 +182,7 @@ public partial class MainWindow
     private void RenderPreview()
     {
         previewTimer.Stop();
-        if (mode == "Editar") return;
+        if (mode == "Editar") { UpdateEditorSearch(); return; }
         ReaderSearch.Reset(PreviewPanel);
         MarkdownView.Render(PreviewPanel, vm.Body, vm.Store.LibraryPath, preferences.FontSize,
             async target => await Guard(() => Task.Run(() => MarkdownView.Open(target))));
@@ -214,6 +219,7 @@ public partial class MainWindow
     private void FindNext(object? sender, RoutedEventArgs e)
     {
         if (!FindPanel.IsVisible) ShowFind();
+        else UpdateEditorSearch();
         var count = mode == "Ler" ? readerMatches.Count : editorMatches.Count;
         if (count == 0) return;
         findPosition = findPosition % count + 1;

@@ -9,7 +9,7 @@ using Notas.Desktop.ViewModels;
 
 namespace Notas.Desktop;
 
-/// <summary>Note list and window layout: contexts, trash, focus mode, narrow layout (issue #7).</summary>
+/// <summary>Note list and window layout: contexts, trash, focus mode, narrow layout.</summary>
 public partial class MainWindow
 {
     private const double RailWidth = 52;
@@ -42,7 +42,8 @@ public partial class MainWindow
                 NoteList.ContainerFromItem(row)?.Focus();
         };
         ToastUndo.Click += (_, _) => ToastUndo.IsVisible = false;
-        DrawerHost.AddHandler(Button.ClickEvent, (_, _) => CloseLibraryDrawer());
+        // The templates button keeps the drawer open for its menu, which closes the drawer itself.
+        DrawerHost.AddHandler(Button.ClickEvent, (_, e) => { if (e.Source != TemplatesButton) CloseLibraryDrawer(); });
         libraryRail = new StackPanel { Spacing = 4, Margin = new Thickness(0, 10), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center };
         libraryRail.Children.Add(Tool("\uE21D", "Expandir biblioteca (Ctrl+Shift+B)", () => ToggleLibrary(this, new RoutedEventArgs())));
         libraryRail.Children.Add(Tool("\uE176", "Nova nota (Ctrl+N)", () => NewNote(this, new RoutedEventArgs())));

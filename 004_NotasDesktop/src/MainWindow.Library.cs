@@ -13,7 +13,7 @@ using Notas.Desktop.ViewModels;
 
 namespace Notas.Desktop;
 
-/// <summary>Library column: the folder tree and the tag list (issue #8).</summary>
+/// <summary>Library column: the folder tree and the tag list.</summary>
 public partial class MainWindow
 {
     // The folders and their note counts the tree was last built from.

@@ -7,7 +7,7 @@ using Avalonia.Threading;
 
 namespace Notas.Desktop;
 
-/// <summary>Quick notes, the tray icon, the global hotkey and the screenshot run (issue #12).</summary>
+/// <summary>Quick notes, the tray icon, the global hotkey and the screenshot run.</summary>
 public partial class MainWindow
 {
     // Starts the screenshot run once the window is open and loaded; the run stops it, so it fires once.

@@ -7,7 +7,7 @@ using Notas.Desktop.ViewModels;
 
 namespace Notas.Desktop;
 
-/// <summary>Global search and the command palette (issue #9).</summary>
+/// <summary>Global search and the command palette.</summary>
 public partial class MainWindow
 {
     private void WireSearch()

@@ -18,7 +18,7 @@ using Notas.Infrastructure;
 
 namespace Notas.Desktop;
 
-/// <summary>Settings, preferences, backups and restore (issue #11).</summary>
+/// <summary>Settings, preferences, backups and restore.</summary>
 public partial class MainWindow
 {
     private static readonly string[] Themes = ["Sistema", "Claro", "Escuro"];
@@ -395,7 +395,7 @@ public partial class MainWindow
         librarySession ??= runtime.Store.AcquireSession();
     }
 
-    // The names below are used by RestoreFromBackupAsync (GAPS.md decision 6).
+    // The names below are used by RestoreFromBackupAsync.
 
     /// <summary>How a window stands towards its library when a restore starts.</summary>
     private enum WindowStartupState { NoLibrary }

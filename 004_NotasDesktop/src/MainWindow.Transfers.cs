@@ -9,7 +9,7 @@ using Notas.Infrastructure;
 
 namespace Notas.Desktop;
 
-/// <summary>Attachments, importing and exporting (issue #10).</summary>
+/// <summary>Attachments, importing and exporting.</summary>
 public partial class MainWindow
 {
     private static readonly string[] ImageExtensions = [".png", ".jpg", ".jpeg", ".gif", ".webp", ".bmp", ".svg"];
@@ -181,9 +181,12 @@ public partial class MainWindow
         dialog = new ExportOptionsWindow(scopes, Choose) { RequestedThemeVariant = ActualThemeVariant };
         if (folderId is not null) dialog.Scope.Select(1);
         if (await dialog.ShowDialog<ExportChoice?>(this) is not { } choice) return;
-        // A folder chosen for several notes keeps a single note as a file inside it.
+        // A folder chosen for several notes keeps a single note as a file inside it, and a file
+        // chosen for one note gives its folder to several.
         if (choice.Notes.Length == 1 && Directory.Exists(choice.Destination))
             choice = choice with { Destination = Path.Combine(choice.Destination, MarkdownFiles.SafeName(choice.Notes[0].Title) + ".md") };
+        else if (choice.Notes.Length > 1 && !Directory.Exists(choice.Destination))
+            choice = choice with { Destination = Path.GetDirectoryName(choice.Destination)! };
         await ExportChosenAsync(choice);
     }
 

@@ -1,9 +1,11 @@
 using Avalonia;
 using Avalonia.Headless;
+using Avalonia.Threading;
 using Notas.Core;
 using Notas.Desktop;
 using Notas.Desktop.ViewModels;
 using Notas.Infrastructure;
+using Xunit;
 
 [assembly: AvaloniaTestApplication(typeof(Notas.Tests.DesktopHarness))]
 
@@ -36,6 +38,17 @@ public sealed class DesktopHarness : IAsyncDisposable
         harness.Window.Show();
         await harness.Window.Starting;
         return harness;
+    }
+
+    /// <summary>Lets the UI run until condition holds, for at most about five seconds.</summary>
+    public static async Task Until(Func<bool> condition)
+    {
+        for (var i = 0; i < 500 && !condition(); i++)
+        {
+            Dispatcher.UIThread.RunJobs();
+            await Task.Delay(10);
+        }
+        Assert.True(condition());
     }
 
     /// <summary>Closes the window through its closing flow, then deletes the folder.</summary>

@@ -15,16 +15,6 @@ namespace Notas.Tests;
 
 public class EditingTests
 {
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 300 && !condition(); i++)
-        {
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(10);
-        }
-        Assert.True(condition());
-    }
-
     static async Task CloseAsync(Window window)
     {
         var closed = new TaskCompletionSource();
@@ -50,7 +40,7 @@ public class EditingTests
         window.TemplatesButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
         window.TemplatesButton.ContextMenu!.Items.OfType<MenuItem>().Single(x => AutomationProperties.GetName(x) == "Reunião")
             .RaiseEvent(new RoutedEventArgs(MenuItem.ClickEvent));
-        await Until(() => app.Model.Current?.Title.StartsWith("Reunião · ") == true);
+        await DesktopHarness.Until(() => app.Model.Current?.Title.StartsWith("Reunião · ") == true);
         var saved = await Saved(app, app.Model.Current!.Id);
         Assert.Contains("## Pauta", saved.Markdown);
         Assert.Equal(saved.Markdown, window.Editor.Text);
@@ -69,7 +59,7 @@ public class EditingTests
         window.TitleInput.Text = "Título novo";
         Assert.Equal("Salvando…", app.Model.SaveStatus);
         Assert.Equal(note.Markdown, (await Saved(app, note.Id)).Markdown);
-        await Until(() => app.Model.SaveStatus == "Salvo");
+        await DesktopHarness.Until(() => app.Model.SaveStatus == "Salvo");
         var saved = await Saved(app, note.Id);
         Assert.Equal((note.Markdown + " mais texto", "Título novo"), (saved.Markdown, saved.Title));
         Assert.True(saved.UpdatedAt > note.UpdatedAt);
@@ -161,6 +151,14 @@ public class EditingTests
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(window.FindPanel.IsVisible);
         Assert.Equal("", window.FindCount.Text);
+        // With the bar open in edit mode, another note brings its own matches.
+        window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
+        window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control);
+        Assert.Equal("4 resultados", window.FindCount.Text);
+        window.NoteBrowser.NoteList.SelectedItem = app.Model.Rows.Single(x => x.Note?.Id == "compras");
+        await DesktopHarness.Until(() => app.Model.Current?.Id == "compras");
+        Assert.Equal("Nenhum resultado", window.FindCount.Text);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
     }
 
     [AvaloniaFact]

@@ -14,12 +14,6 @@ namespace Notas.Tests;
 
 public class NoteListTests
 {
-    static async Task Until(Func<bool> condition)
-    {
-        for (var i = 0; i < 300 && !condition(); i++) { Dispatcher.UIThread.RunJobs(); await Task.Delay(10); }
-        Assert.True(condition());
-    }
-
     static T Named<T>(Control root, string name) where T : Control => root.GetLogicalDescendants().OfType<T>().Single(x => x.Name == name);
 
     static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
@@ -39,11 +33,11 @@ public class NoteListTests
         list.Selection.Select(5);
         list.ContainerFromIndex(5)!.Focus();
         app.Window.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
-        await Until(() => app.Model.Notes.Count == count - 2);
+        await DesktopHarness.Until(() => app.Model.Notes.Count == count - 2);
         Assert.Equal(picked.Order(), (await app.Model.Store.GetNotesAsync(true)).Select(x => x.Id).Order());
         Assert.True(app.Window.ToastUndo.IsVisible);
         Click(app.Window.ToastUndo);
-        await Until(() => app.Model.Notes.Count == count);
+        await DesktopHarness.Until(() => app.Model.Notes.Count == count);
         Assert.Empty(await app.Model.Store.GetNotesAsync(true));
         Assert.False(app.Window.ToastUndo.IsVisible);
     }
@@ -55,7 +49,7 @@ public class NoteListTests
         var trashed = app.Model.Notes[2];
         await app.Model.Store.TrashAsync(trashed.Id);
         Click(app.Window.TrashButton);
-        await Until(() => app.Model.Trash && app.Model.Current?.Id == trashed.Id);
+        await DesktopHarness.Until(() => app.Model.Trash && app.Model.Current?.Id == trashed.Id);
         Assert.Equal([trashed.Id], app.Model.Notes.Select(x => x.Id));
         Assert.Contains("active", app.Window.TrashButton.Classes);
         Assert.DoesNotContain("active", app.Window.AllButton.Classes);
@@ -64,10 +58,10 @@ public class NoteListTests
         Assert.StartsWith("Excluída hoje", app.Window.TrashDescription.Text);
 
         Click(Named<Button>(app.Window.NoteBrowser, "EmptyTrashButton"));
-        await Until(() => app.Window.OwnedWindows.OfType<AppDialogWindow>().Any());
+        await DesktopHarness.Until(() => app.Window.OwnedWindows.OfType<AppDialogWindow>().Any());
         var dialog = app.Window.OwnedWindows.OfType<AppDialogWindow>().Single();
         Click(dialog.Actions.Children.OfType<Button>().Single(x => Equals(x.Content, "Esvaziar lixeira")));
-        await Until(() => app.Model.Notes.Count == 0 && app.Model.Current is null);
+        await DesktopHarness.Until(() => app.Model.Notes.Count == 0 && app.Model.Current is null);
         Assert.Empty(await app.Model.Store.GetNotesAsync(true));
         Assert.DoesNotContain(await app.Model.Store.GetNotesAsync(), x => x.Id == trashed.Id);
         Assert.True(Named<StackPanel>(app.Window.NoteBrowser, "Empty").IsVisible);
@@ -81,9 +75,9 @@ public class NoteListTests
         var list = app.Window.NoteBrowser.NoteList;
         var note = app.Model.Notes.Last(x => !x.Pinned);
         list.SelectedItem = app.Model.Rows.Single(x => x.Note?.Id == note.Id);
-        await Until(() => app.Model.Current?.Id == note.Id);
+        await DesktopHarness.Until(() => app.Model.Current?.Id == note.Id);
         app.Window.KeyPressQwerty(PhysicalKey.P, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await Until(() => app.Model.Current?.Pinned == true);
+        await DesktopHarness.Until(() => app.Model.Current?.Pinned == true);
         var rows = app.Model.Rows.ToList();
         Assert.Equal("Fixadas", rows[0].Heading);
         Assert.True(rows.FindIndex(x => x.Note?.Id == note.Id) < rows.FindIndex(x => x.Heading == "Notas"));
@@ -99,7 +93,7 @@ public class NoteListTests
         var model = app.Model;
         var filter = Named<TextBox>(app.Window.NoteBrowser, "ListFilterInput");
         filter.Text = "horta";
-        await Until(() => model.Notes.Count < 8);
+        await DesktopHarness.Until(() => model.Notes.Count < 8);
         Assert.NotEmpty(model.Notes);
         Assert.All(model.Notes, x => Assert.Contains("horta", (x.Title + x.Markdown).ToLowerInvariant()));
         Assert.Equal(model.Notes.Count + " notas", model.CountLabel);
@@ -109,7 +103,7 @@ public class NoteListTests
         model.ApplyFilter();
         Assert.Equal(["Lista de compras"], Titles(model));
         filter.Text = "horta";
-        await Until(() => model.Notes.Count == 0);
+        await DesktopHarness.Until(() => model.Notes.Count == 0);
         Assert.True(Named<StackPanel>(app.Window.NoteBrowser, "Empty").IsVisible);
         Assert.Equal("Nenhuma nota encontrada", Named<TextBlock>(app.Window.NoteBrowser, "EmptyHeading").Text);
         Assert.Equal("Limpar filtro", Named<Button>(app.Window.NoteBrowser, "EmptyAction").Content);

@@ -12,12 +12,6 @@ namespace Notas.Tests;
 
 public class QuickNoteTests
 {
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
     [AvaloniaFact]
     public async Task AQuickNoteFromThePaletteIsSavedAsItIsWrittenAndFlushedOnClose()
     {
@@ -25,14 +19,14 @@ public class QuickNoteTests
         var window = app.Window;
         window.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
         CommandPaletteWindow? palette = null;
-        await Until(() => (palette = window.OwnedWindows.OfType<CommandPaletteWindow>().SingleOrDefault()) is { Query.IsFocused: true });
+        await DesktopHarness.Until(() => (palette = window.OwnedWindows.OfType<CommandPaletteWindow>().SingleOrDefault()) is { Query.IsFocused: true });
         palette!.KeyTextInput("nota rápida");
         palette.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         QuickNoteWindow? quick = null;
-        await Until(() => (quick = window.OwnedWindows.OfType<QuickNoteWindow>().SingleOrDefault()) is { IsReady: true });
+        await DesktopHarness.Until(() => (quick = window.OwnedWindows.OfType<QuickNoteWindow>().SingleOrDefault()) is { IsReady: true });
         quick!.KeyTextInput("Comprar pão");
         // The first pause in typing creates the note, and the main list shows it.
-        await Until(() => app.Model.Notes.Any(x => x.Markdown == "Comprar pão"));
+        await DesktopHarness.Until(() => app.Model.Notes.Any(x => x.Markdown == "Comprar pão"));
         Assert.Equal("Salvo na biblioteca", quick.Model.SaveStatus);
         quick.KeyTextInput(" e leite");
         Assert.True(await quick.CloseForOwnerAsync());
@@ -50,17 +44,17 @@ public class QuickNoteTests
         var store = new SqliteNoteStore(Path.Combine(app.Root, "ausente"), true);
         var quick = new QuickNoteWindow(store);
         quick.Show(window);
-        await Until(() => quick.IsReady);
+        await DesktopHarness.Until(() => quick.IsReady);
         quick.KeyTextInput("Ideia");
         window.Close();
-        await Until(() => quick.Model.Error.StartsWith("Não foi possível salvar"));
+        await DesktopHarness.Until(() => quick.Model.Error.StartsWith("Não foi possível salvar"));
         await Task.Delay(100);
         Assert.True(window.IsVisible);
         Assert.True(quick.IsVisible);
         // Once the text can be saved, the main window saves the quick note and both close.
         await store.InitializeAsync();
         window.Close();
-        await Until(() => !window.IsVisible && !quick.IsVisible);
+        await DesktopHarness.Until(() => !window.IsVisible && !quick.IsVisible);
         Assert.Equal("Ideia", Assert.Single(await store.GetNotesAsync()).Markdown);
     }
 

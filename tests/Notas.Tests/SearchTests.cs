@@ -8,12 +8,6 @@ namespace Notas.Tests;
 
 public class SearchTests
 {
-    static async Task Until(Func<bool> done)
-    {
-        for (var i = 0; i < 250 && !done(); i++) await Task.Delay(20);
-        Assert.True(done());
-    }
-
     static string[] Ids(SearchView panel) => panel.Model.Results.Select(x => x.Note.Id).Order().ToArray();
 
     [AvaloniaFact]
@@ -24,22 +18,22 @@ public class SearchTests
         var panel = window.SearchPanel;
         window.TitleInput.Focus();
         window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await Until(() => panel.IsVisible);
-        await Until(() => panel.QueryInput.IsFocused);
+        await DesktopHarness.Until(() => panel.IsVisible);
+        await DesktopHarness.Until(() => panel.QueryInput.IsFocused);
         window.KeyTextInput("horta");
         // "Projeto Horta" and "app da horta" are in titles, "horta comunitária" in a body.
-        await Until(() => Ids(panel).SequenceEqual(["ideias", "reuniao", "semana"]));
+        await DesktopHarness.Until(() => Ids(panel).SequenceEqual(["ideias", "reuniao", "semana"]));
         panel.Model.Query = "comunitaria";
-        await Until(() => Ids(panel).SequenceEqual(["ideias", "semana"]));
+        await DesktopHarness.Until(() => Ids(panel).SequenceEqual(["ideias", "semana"]));
         panel.Model.Query = "horta";
         // A folder takes in its subfolders: Trabalho holds Reuniões and Projeto Horta.
         panel.Model.FolderId = "trabalho";
-        await Until(() => Ids(panel).SequenceEqual(["ideias", "reuniao"]));
+        await DesktopHarness.Until(() => Ids(panel).SequenceEqual(["ideias", "reuniao"]));
         panel.Model.FolderId = "horta";
-        await Until(() => Ids(panel).SequenceEqual(["ideias"]));
+        await DesktopHarness.Until(() => Ids(panel).SequenceEqual(["ideias"]));
         panel.Model.FolderId = null;
         panel.Model.Tag = "planejamento";
-        await Until(() => Ids(panel).SequenceEqual(["semana"]));
+        await DesktopHarness.Until(() => Ids(panel).SequenceEqual(["semana"]));
         window.KeyPressQwerty(PhysicalKey.Escape, RawInputModifiers.None);
         Assert.False(panel.IsVisible);
         Assert.True(window.TitleInput.IsFocused);
@@ -52,13 +46,13 @@ public class SearchTests
         var window = app.Window;
         var panel = window.SearchPanel;
         window.TrashButton.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Avalonia.Controls.Button.ClickEvent));
-        await Until(() => app.Model.Trash);
+        await DesktopHarness.Until(() => app.Model.Trash);
         window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control | RawInputModifiers.Shift);
-        await Until(() => panel.QueryInput.IsFocused);
+        await DesktopHarness.Until(() => panel.QueryInput.IsFocused);
         window.KeyTextInput("canteiros");
-        await Until(() => panel.Model.Selected?.Note.Id == "ideias");
+        await DesktopHarness.Until(() => panel.Model.Selected?.Note.Id == "ideias");
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => app.Model.Current?.Id == "ideias");
+        await DesktopHarness.Until(() => app.Model.Current?.Id == "ideias");
         Assert.False(panel.IsVisible);
         Assert.Equal("all", app.Model.Context);
         Assert.Equal("canteiros", window.FindInput.Text);
@@ -74,7 +68,7 @@ public class SearchTests
         {
             window.KeyPressQwerty(PhysicalKey.K, RawInputModifiers.Control);
             CommandPaletteWindow? palette = null;
-            await Until(() => (palette = window.OwnedWindows.OfType<CommandPaletteWindow>().SingleOrDefault()) is { Query.IsFocused: true });
+            await DesktopHarness.Until(() => (palette = window.OwnedWindows.OfType<CommandPaletteWindow>().SingleOrDefault()) is { Query.IsFocused: true });
             palette!.KeyTextInput(typed);
             return palette!;
         }
@@ -84,19 +78,19 @@ public class SearchTests
         Assert.Equal(["Mover para a lixeira", "Lixeira"], labels);
         palette.KeyPressQwerty(PhysicalKey.ArrowDown, RawInputModifiers.None);
         palette.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => app.Model.Trash && window.OwnedWindows.Count == 0);
+        await DesktopHarness.Until(() => app.Model.Trash && window.OwnedWindows.Count == 0);
         Assert.Equal("Lixeira", app.Model.ListTitle);
 
         palette = await Open("horta");
         Assert.Equal(["Pasta", "Nota", "Nota"], palette.Results.Items.OfType<PaletteEntry>().Select(x => x.Kind));
         palette.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => app.Model.Context == "folder");
+        await DesktopHarness.Until(() => app.Model.Context == "folder");
         Assert.Equal(("horta", "Projeto Horta"), (app.Model.ContextId, app.Model.ListTitle));
         Assert.Equal("ideias", app.Model.Current?.Id);
 
         palette = await Open("paraty");
         palette.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
-        await Until(() => app.Model.Current?.Id == "paraty");
+        await DesktopHarness.Until(() => app.Model.Current?.Id == "paraty");
         Assert.Equal("all", app.Model.Context);
     }
 }

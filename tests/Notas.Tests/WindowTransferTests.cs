@@ -55,7 +55,7 @@ public class WindowTransferTests
         await window.AttachPathsAsync([picture, text]);
         var stored = (await app.Model.Store.GetAttachmentsAsync(note.Id)).ToDictionary(x => x.Name, x => x.StoredName);
         Assert.StartsWith($"![foto.png](anexos/{note.Id}/{stored["foto.png"]})\n[lista \\[v2\\].txt](anexos/{note.Id}/{stored["lista [v2].txt"]})", window.Editor.Text);
-        // Saved at once, which the store accepts only while every anexos/ link resolves.
+        // The linked text is saved at once.
         Assert.Equal(window.Editor.Text, (await app.Model.Store.GetNotesAsync()).Single(x => x.Id == note.Id).Markdown);
         Assert.Equal(2, app.Model.Rows.Single(x => x.Note?.Id == note.Id).AttachmentCount);
         Click(Tool(window, "Anexos desta nota"));

@@ -16,7 +16,7 @@ using Notas.Infrastructure;
 namespace Notas.Desktop.Controls;
 
 /// <summary>
-/// Markdown preview and opening files (issue #6). The preview is built from Avalonia controls:
+/// Markdown preview and opening files. The preview is built from Avalonia controls:
 /// text goes into SelectableTextBlocks (ReaderSearch highlights in them), links are buttons inside
 /// the text, and images of attachments (anexos/…, under the library folder) are shown as images.
 /// </summary>

@@ -53,6 +53,11 @@ public sealed partial class SearchViewModel(INoteStore store) : ObservableObject
     }
     public void Deactivate() { active = false; generation++; searchCancellation?.Cancel(); Busy = false; HasMore = false; NotifyState(); }
     public void ClearFilters() { FolderId = null; Tag = null; }
+    /// <summary>Searches another library from now on; results of the old one are dropped.</summary>
+    public void SwitchStore(INoteStore next) {
+        _store = next;
+        Results.Clear();
+    }
     private async void Schedule() => await SearchAsync(true);
     public async Task SearchAsync(bool debounce = false) {
         // Every call bumps the generation before checking active, so even an inactive call

@@ -2,7 +2,7 @@ using Notas.Application;
 
 namespace Notas.Desktop.ViewModels;
 
-/// <summary>Switching the window to another library (issue #11, GAPS.md decision 6).</summary>
+/// <summary>Switching the window to another library.</summary>
 public sealed partial class MainViewModel
 {
     /// <summary>
@@ -28,15 +28,5 @@ public sealed partial class MainViewModel
             TagFilter = null;
         }
         await RefreshAsync();
-    }
-}
-
-public sealed partial class SearchViewModel
-{
-    /// <summary>Searches another library from now on; results of the old one are dropped.</summary>
-    public void SwitchStore(INoteStore next)
-    {
-        _store = next;
-        Results.Clear();
     }
 }

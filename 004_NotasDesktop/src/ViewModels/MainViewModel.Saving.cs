@@ -6,7 +6,7 @@ using Notas.Infrastructure;
 
 namespace Notas.Desktop.ViewModels;
 
-/// <summary>Autosave, save status and drafts (issue #6).</summary>
+/// <summary>Autosave, save status and drafts.</summary>
 public sealed partial class MainViewModel
 {
     private RecoveryJournal? journal;
