@@ -55,11 +55,16 @@ public sealed class DesktopHarness : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         // A test that closed the window itself leaves only the folder.
-        if (!Window.IsVisible) { Directory.Delete(Root, true); return; }
-        var closed = new TaskCompletionSource();
-        Window.Closed += (_, _) => closed.TrySetResult();
-        Window.Close();
-        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        if (Window.IsVisible) await CloseAsync(Window);
         Directory.Delete(Root, true);
+    }
+
+    /// <summary>Closes a window through its closing flow and waits until it has closed.</summary>
+    public static async Task CloseAsync(Avalonia.Controls.Window window)
+    {
+        var closed = new TaskCompletionSource();
+        window.Closed += (_, _) => closed.TrySetResult();
+        window.Close();
+        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
     }
 }

@@ -15,14 +15,6 @@ namespace Notas.Tests;
 
 public class EditingTests
 {
-    static async Task CloseAsync(Window window)
-    {
-        var closed = new TaskCompletionSource();
-        window.Closed += (_, _) => closed.TrySetResult();
-        window.Close();
-        await closed.Task.WaitAsync(TimeSpan.FromSeconds(10));
-    }
-
     static async Task<Note> Saved(DesktopHarness app, string id) => (await app.Model.Store.GetNotesAsync()).Single(x => x.Id == id);
 
     static void TypeAtEnd(MainWindow window, string text)
@@ -91,7 +83,7 @@ public class EditingTests
     {
         await using var app = await DesktopHarness.OpenAsync();
         var notes = await app.Model.Store.GetNotesAsync();
-        await CloseAsync(app.Window);
+        await DesktopHarness.CloseAsync(app.Window);
         var journal = new RecoveryJournal(app.Library);
         await journal.WriteAsync(notes[0] with { Markdown = "texto do rascunho", UpdatedAt = notes[0].UpdatedAt.AddMinutes(1) });
         await journal.WriteAsync(notes[1] with { Markdown = "rascunho antigo", UpdatedAt = notes[1].UpdatedAt.AddMinutes(-1) });
@@ -99,7 +91,7 @@ public class EditingTests
         window.Show();
         await window.Starting;
         var recovered = await ((MainViewModel)window.DataContext!).Store.GetNotesAsync();
-        await CloseAsync(window);
+        await DesktopHarness.CloseAsync(window);
         Assert.Equal("texto do rascunho", recovered.Single(x => x.Id == notes[0].Id).Markdown);
         Assert.Equal(notes[1].Markdown, recovered.Single(x => x.Id == notes[1].Id).Markdown);
         Assert.False(File.Exists(journal.PathFor(notes[0].Id)));
@@ -167,7 +159,7 @@ public class EditingTests
         await using var app = await DesktopHarness.OpenAsync();
         var note = app.Model.Current!;
         TypeAtEnd(app.Window, " antes de fechar");
-        await CloseAsync(app.Window);
+        await DesktopHarness.CloseAsync(app.Window);
         Assert.Equal(note.Markdown + " antes de fechar", (await Saved(app, note.Id)).Markdown);
     }
 }
