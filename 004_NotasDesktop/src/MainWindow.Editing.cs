@@ -36,7 +36,7 @@ public partial class MainWindow
         Editor.TextArea.AddHandler(KeyDownEvent, Editor_KeyDown, RoutingStrategies.Tunnel);
         Editor.TextArea.TextView.ScrollOffsetChanged += (_, _) => SyncScroll(true);
         PreviewScroll.ScrollChanged += (_, _) => SyncScroll(false);
-        FindInput.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) { findPosition = 0; UpdateEditorSearch(); } };
+        FindInput.PropertyChanged += (_, e) => { if (e.Property == TextBox.TextProperty) { findPosition = 0; findTerms = false; UpdateEditorSearch(); } };
         FindInput.KeyDown += (_, e) => { if (e.Key == Key.Enter) { e.Handled = true; FindNext(this, e); } };
         var templates = new ContextMenu();
         templates.Items.Add(AppMenu.Item("Nota em branco", "\uE0D0", Guarded(() => NewNoteAsync(MainViewModel.BlankTemplate)), "Ctrl+N"));
@@ -249,8 +249,8 @@ public partial class MainWindow
     private void UpdateEditorSearch()
     {
         var query = FindPanel.IsVisible ? FindInput.Text ?? "" : "";
-        editorMatches = query.Length == 0 ? [] : SearchText.Find(Editor.Text, query);
-        readerMatches = mode == "Editar" ? [] : ReaderSearch.Highlight(PreviewPanel, query, mode == "Ler" ? findPosition - 1 : -1);
+        editorMatches = query.Length == 0 ? [] : findTerms ? SearchText.FindTerms(Editor.Text, query) : SearchText.Find(Editor.Text, query);
+        readerMatches = mode == "Editar" ? [] : ReaderSearch.Highlight(PreviewPanel, query, mode == "Ler" ? findPosition - 1 : -1, findTerms);
         var count = mode == "Ler" ? readerMatches.Count : editorMatches.Count;
         findPosition = Math.Min(findPosition, count);
         searchHighlighting.Background = Brush("Md.Highlight");

@@ -10,6 +10,8 @@ namespace Notas.Desktop;
 /// <summary>Global search and the command palette.</summary>
 public partial class MainWindow
 {
+    private bool findTerms;
+
     private void WireSearch()
     {
         SearchPanel.CloseRequested += () => CloseSearch();
@@ -17,8 +19,10 @@ public partial class MainWindow
         {
             CloseSearch(false);
             await ShowNoteAsync(note);
-            // The note opens with the query in its find bar, so the matches stay marked.
+            // The note opens with the query in its find bar, so the matches stay marked: like the
+            // search, the bar then matches each term until its text is edited.
             FindInput.Text = query;
+            findTerms = true;
             ShowFind();
         });
     }

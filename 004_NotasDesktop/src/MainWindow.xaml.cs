@@ -98,10 +98,15 @@ public partial class MainWindow : Window
         // Count before the modulo keeps the backward step non-negative, e.g. current 0 of 4
         // reverse gives (0 - 1 + 4) % 4 = 3.
         int next = current < 0 ? (reverse ? controls.Count - 1 : 0) : (current + (reverse ? -1 : 1) + controls.Count) % controls.Count;
-        // The search panel and the editor need their inner input focused rather than the outer
-        // control.
+        // The search panel, the editor and the list need their inner input (the list its selected
+        // or first row) focused rather than the outer control.
         if (controls[next].Button == SearchPanel) SearchPanel.FocusQuery();
         else if (controls[next].Button == Editor) Editor.TextArea.Focus();
+        else if (controls[next].Button == NoteList)
+        {
+            if (NoteList.SelectedIndex >= 0) NoteList.ScrollIntoView(NoteList.SelectedIndex);
+            (NoteList.ContainerFromIndex(NoteList.SelectedIndex) ?? NoteList.GetRealizedContainers().FirstOrDefault(x => x.IsEnabled))?.Focus();
+        }
         else controls[next].Button.Focus();
     }
 

@@ -50,6 +50,9 @@ public class EditingTests
         TypeAtEnd(window, " mais texto");
         window.TitleInput.Text = "Título novo";
         Assert.Equal("Salvando…", app.Model.SaveStatus);
+        window.UpdateLayout();
+        var status = (TextBlock)window.SaveStatusButton.Presenter!.Child!;
+        Assert.True(status.TextLayout.Width <= status.Bounds.Width);
         Assert.Equal(note.Markdown, (await Saved(app, note.Id)).Markdown);
         await DesktopHarness.Until(() => app.Model.SaveStatus == "Salvo");
         var saved = await Saved(app, note.Id);
@@ -99,7 +102,7 @@ public class EditingTests
     }
 
     [AvaloniaFact]
-    public async Task EnterContinuesAListAndTabIndentsIt()
+    public async Task EnterContinuesAListTabIndentsItAndCtrlShortcutsReachTheWindow()
     {
         await using var app = await DesktopHarness.OpenAsync();
         var window = app.Window;
@@ -115,6 +118,13 @@ public class EditingTests
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         // An empty item ends the list.
         Assert.Equal("- um\n- dois\n", window.Editor.Text);
+        // Ctrl+I and Ctrl+D are the window's, not the editor's own bindings.
+        window.KeyPressQwerty(PhysicalKey.I, RawInputModifiers.Control);
+        Assert.Equal("- um\n- dois\n*texto*", window.Editor.Text);
+        var favorite = app.Model.Current!.Favorite;
+        window.KeyPressQwerty(PhysicalKey.D, RawInputModifiers.Control);
+        await DesktopHarness.Until(() => app.Model.Current!.Favorite != favorite);
+        Assert.Equal("- um\n- dois\n*texto*", window.Editor.Text);
     }
 
     [AvaloniaFact]

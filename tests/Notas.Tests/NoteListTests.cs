@@ -31,7 +31,11 @@ public class NoteListTests
         list.Selection.Clear();
         list.Selection.Select(4);
         list.Selection.Select(5);
-        list.ContainerFromIndex(5)!.Focus();
+        // F6 goes from the editor to the library, then to the list's selected row.
+        app.Window.Editor.TextArea.Focus();
+        app.Window.KeyPressQwerty(PhysicalKey.F6, RawInputModifiers.None);
+        app.Window.KeyPressQwerty(PhysicalKey.F6, RawInputModifiers.None);
+        Assert.True(list.ContainerFromIndex(4)!.IsFocused);
         app.Window.KeyPressQwerty(PhysicalKey.Delete, RawInputModifiers.None);
         await DesktopHarness.Until(() => app.Model.Notes.Count == count - 2);
         Assert.Equal(picked.Order(), (await app.Model.Store.GetNotesAsync(true)).Select(x => x.Id).Order());

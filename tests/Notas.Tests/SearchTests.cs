@@ -49,14 +49,20 @@ public class SearchTests
         await DesktopHarness.Until(() => app.Model.Trash);
         window.KeyPressQwerty(PhysicalKey.F, RawInputModifiers.Control | RawInputModifiers.Shift);
         await DesktopHarness.Until(() => panel.QueryInput.IsFocused);
-        window.KeyTextInput("canteiros");
+        window.KeyTextInput("canteiros colheitas");
         await DesktopHarness.Until(() => panel.Model.Selected?.Note.Id == "ideias");
         window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
         await DesktopHarness.Until(() => app.Model.Current?.Id == "ideias");
         Assert.False(panel.IsVisible);
         Assert.Equal("all", app.Model.Context);
-        Assert.Equal("canteiros", window.FindInput.Text);
         Assert.Equal("Ideias para o app da horta", window.TitleInput.Text);
+        // The find bar marks each of the query's terms, in the reader and in the editor, until its text is edited.
+        Assert.Equal("canteiros colheitas", window.FindInput.Text);
+        Assert.Equal("2 resultados", window.FindCount.Text);
+        window.KeyPressQwerty(PhysicalKey.Digit1, RawInputModifiers.Control);
+        Assert.Equal("2 resultados", window.FindCount.Text);
+        window.FindInput.Text = "Mapa dos canteiros";
+        Assert.Equal("1 resultado", window.FindCount.Text);
     }
 
     [AvaloniaFact]

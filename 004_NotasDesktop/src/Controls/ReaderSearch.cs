@@ -38,7 +38,7 @@ internal static class ReaderSearch
         States.Remove(target);
     }
 
-    public static IReadOnlyList<ReaderMatch> Highlight(StackPanel target, string query, int currentIndex)
+    public static IReadOnlyList<ReaderMatch> Highlight(StackPanel target, string query, int currentIndex, bool terms)
     {
         // Earlier highlights are always undone first, so the run offsets below are taken from the
         // original text.
@@ -57,7 +57,7 @@ internal static class ReaderSearch
             var text = new System.Text.StringBuilder();
             var parts = new List<Part>();
             Flatten(ConvertToInlines(host, ref state), text, parts, ref state);
-            var found = SearchText.Find(text.ToString(), query);
+            var found = terms ? SearchText.FindTerms(text.ToString(), query) : SearchText.Find(text.ToString(), query);
             pending.Add((host, parts, found));
             matches.AddRange(found.Select(x => new ReaderMatch(host, x.Start, x.Length)));
         }
