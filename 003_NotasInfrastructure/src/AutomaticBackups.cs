@@ -51,6 +51,7 @@ public sealed class AutomaticBackups
         FileStream? lease = null;
         DateTimeOffset? lastSuccess = null;
         var removedCount = 0;
+        string? unrecorded = null;
         try
         {
             var now = clock.GetUtcNow();
@@ -147,6 +148,7 @@ public sealed class AutomaticBackups
             // which LoadAsync enforces.
             var fileName = $"auto-{now.UtcDateTime:yyyyMMdd'T'HHmmssfff'Z'}-{Guid.NewGuid():N}.zip";
             var path = Path.Combine(DirectoryPath, fileName);
+            unrecorded = path;
             await Task.Run(() => store.BackupAsync(path));
             var entry = await Task.Run(async () =>
             {
@@ -162,6 +164,7 @@ public sealed class AutomaticBackups
             // copy recorded.
             state = state with { Entries = state.Entries.Append(entry).ToArray() };
             await SaveStateAsync(state);
+            unrecorded = null;
             lastSuccess = entry.CompletedAt;
             retryAfter = null;
 
@@ -175,8 +178,11 @@ public sealed class AutomaticBackups
             or JsonException or SqliteException or NotSupportedException)
         {
             // Any listed failure pauses retries for 15 minutes; RetryNow or a backwards clock
-            // clears the pause.
+            // clears the pause. A copy written but not yet recorded is removed, so a retry does
+            // not leave another one behind.
             retryAfter = clock.GetUtcNow().AddMinutes(15);
+            try { if (unrecorded is not null) File.Delete(unrecorded); }
+            catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
             return new AutomaticBackupResult(
                 AutomaticBackupOutcome.Failed,
                 lastSuccess,

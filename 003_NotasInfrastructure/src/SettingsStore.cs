@@ -14,7 +14,7 @@ public sealed class SettingsStore(string root)
     {
         try
         {
-            string path = Path.Combine(root, "settings.json");
+            string path = Path.Combine(RootPath, "settings.json");
             return Normalize(JsonSerializer.Deserialize<Preferences>(File.ReadAllText(path))
                 ?? new Preferences());
         }
@@ -26,8 +26,8 @@ public sealed class SettingsStore(string root)
 
     public void Save(Preferences value)
     {
-        Directory.CreateDirectory(root);
-        string destination = Path.Combine(root, "settings.json");
+        Directory.CreateDirectory(RootPath);
+        string destination = Path.Combine(RootPath, "settings.json");
         string temporary = destination + "." + Guid.NewGuid().ToString("N") + ".tmp";
         try
         {

@@ -138,7 +138,7 @@ public partial class MainWindow : Window
             await vm.SwitchStoreAsync(runtime.Store,false);
             // The previous runtime is kept until the new store is active and the editor is
             // reloaded, and is disposed only after that.
-            replaced=libraryRuntime;libraryRuntime=runtime;librarySession=null;restoringLibrary=false;
+            replaced=libraryRuntime;libraryRuntime=runtime;librarySession?.Dispose();librarySession=null;restoringLibrary=false;
             Workspace.IsEnabled=true;CommandsButton.IsEnabled=true;
             automaticBackupTimer.Start();retryTimer.Start();
             await Guard(()=>{ApplyPreferences();return Task.CompletedTask;});await OpenNote(vm.Notes.FirstOrDefault());

@@ -143,7 +143,7 @@ public partial class MainWindow : Window
                         Width=preferences.Width;Height=preferences.Height;UpdateLayoutMode();
                         // Split mode is not restored on a window narrower than 900 pixels; Edit is
                         // used instead.
-                        SetMode(preferences.EditorMode=="Dividir"&&Bounds.Width<900?"Editar":preferences.EditorMode);
+                        SetMode(preferences.EditorMode=="Dividir"&&Width<900?"Editar":preferences.EditorMode);
                     }
                 }
             }catch{ok=false;ShowToast("A biblioteca precisa ser reaberta para recuperar uma restauração interrompida. Os arquivos de recuperação foram preservados.");throw;}

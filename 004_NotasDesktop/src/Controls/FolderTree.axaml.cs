@@ -114,7 +114,9 @@ public partial class FolderTree : UserControl
 
     void AttachMenu(object? sender, VisualTreeAttachmentEventArgs e)
     {
-        if (sender is not Border row || row.DataContext is not FolderNode node) return;
+        // A row attached again (the library moving to the rail or the drawer and back) already has
+        // its menu and handlers, so they are not added a second time.
+        if (sender is not Border row || row.DataContext is not FolderNode node || row.ContextMenu is not null) return;
         var menu = new ContextMenu();
         foreach (var (label, action, icon) in new[] { ("Nova nota nesta pasta", "new", "\uE176"), ("Nova subpasta", "child", "\uE0DE"), ("Renomear", "rename", "\uE1F9"), ("Exportar pasta como Markdown…", "export", "\uE31B"), ("Excluir pasta…", "delete", "\uE18E") })
         {

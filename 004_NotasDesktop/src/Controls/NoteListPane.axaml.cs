@@ -76,7 +76,8 @@ public partial class NoteListPane : UserControl
         EmptyTrashButton.IsVisible = TrashPolicy.IsVisible = model.Trash;
         EmptyTrashButton.IsEnabled = model.TrashCount > 0;
         Filters.IsVisible = SortButton.IsVisible = CardsButton.IsVisible = NewListButton.IsVisible = !model.Trash;
-        CollapseButton.IsVisible = !model.Trash;
+        // The collapse button also stays hidden in the narrow layout, matching SetNarrow.
+        CollapseButton.IsVisible = !LibraryButton.IsVisible && !model.Trash;
         // This goes by Notes rather than Rows, so heading rows alone never hide the empty state.
         Empty.IsVisible = model.Notes.Count == 0;
         var filtered = !string.IsNullOrWhiteSpace(model.Filter) || model.TagFilter is not null;
