@@ -20,7 +20,7 @@ public sealed class App : Avalonia.Application
         Styles.Add(new FluentTheme());
         Styles.Add(new StyleInclude(new Uri("avares://Notas.Desktop/")) { Source = new Uri("avares://AvaloniaEdit/Themes/Fluent/AvaloniaEdit.xaml") });
         var theme = new Styles();
-        CompiledAvaloniaXaml.jy.bol(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), theme);
+        CompiledAvaloniaXaml.Theme.Populate(XamlIlRuntimeHelpers.CreateRootServiceProviderV3(null), theme);
         Styles.Add(theme);
     }
 

@@ -20,7 +20,7 @@ using System.ComponentModel;
 namespace CompiledAvaloniaXaml
 {
     [global::System.ComponentModel.EditorBrowsable(global::System.ComponentModel.EditorBrowsableState.Never)]
-    public partial class jy
+    public partial class Theme
     {
         /// <summary>
         /// Fills the given Styles object with the shared theme: first the resource dictionary
@@ -28,15 +28,15 @@ namespace CompiledAvaloniaXaml
         /// effect. When two styles set the same property with equally specific selectors, the one
         /// added later wins, so the order of the Add calls below matters.
         /// </summary>
-        public static unsafe void bol(global::System.IServiceProvider e, global::Avalonia.Styling.Styles i)
+        public static unsafe void Populate(global::System.IServiceProvider serviceProvider, global::Avalonia.Styling.Styles styles)
         {
             // One context object carries the parent stack and target-property slot for every
             // markup extension below. The deferred resource factories capture its parent stack and
             // root object when registered; the Build_N methods get Avalonia's own deferred provider.
-            XamlIlContext.Context<Avalonia.Styling.Styles> n = new XamlIlContext.Context<Avalonia.Styling.Styles>((global::System.IServiceProvider)e, new object[] { (object)(object)jy.ke.Singleton }, "avares://Wryli/Styles/Theme.axaml");
-            n.RootObject = (object)i;
-            n.IntermediateRoot = (object)i;
-            global::Avalonia.Styling.Styles id = i;
+            XamlIlContext.Context<Avalonia.Styling.Styles> n = new XamlIlContext.Context<Avalonia.Styling.Styles>(serviceProvider, new object[] { NamespaceInfo.Singleton }, "avares://Wryli/Styles/Theme.axaml");
+            n.RootObject = styles;
+            n.IntermediateRoot = styles;
+            global::Avalonia.Styling.Styles id = styles;
             global::Avalonia.Styling.Styles p0 = id;
             // Each PushParent must be matched by a PopParent. Markup extensions look up the
             // enclosing objects through this stack, and an unbalanced push leaves later lookups
@@ -66,38 +66,38 @@ namespace CompiledAvaloniaXaml
             ((global::Avalonia.Controls.IThemeVariantProvider)(object)w7).Key = global::Avalonia.Styling.ThemeVariant.Light;
             // Each entry is built only when it is first requested, through its own Build_N
             // factory. A key that is never looked up never creates its value.
-            w7.AddDeferred((object)"Bg.Title", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_1, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Bg.Nav", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_2, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Bg.List", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_3, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Bg.Editor", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_4, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Bg.Sunken", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_5, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Bg.Popup", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_6, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Drop.Background", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_7, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Text.Primary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_8, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Text.Secondary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_9, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Text.Tertiary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_10, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Border.Subtle", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_11, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Border.Strong", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_12, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Accent", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_13, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Accent.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_14, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Selection", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_15, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Selection.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_16, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_17, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_18, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Danger", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_19, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Danger.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_20, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Danger.Button", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_21, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Danger.Button.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_22, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Warning.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_23, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Warning.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_24, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Warning.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_25, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Code.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_26, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Code.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_27, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Md.Highlight", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_28, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Md.Highlight.Current", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_29, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Segment.Active", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_30, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Accent.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_31, (global::System.IServiceProvider)n));
-            w7.AddDeferred((object)"Accent.Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_32, (global::System.IServiceProvider)n));
+            w7.AddDeferred("Bg.Title", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_1, n));
+            w7.AddDeferred("Bg.Nav", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_2, n));
+            w7.AddDeferred("Bg.List", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_3, n));
+            w7.AddDeferred("Bg.Editor", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_4, n));
+            w7.AddDeferred("Bg.Sunken", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_5, n));
+            w7.AddDeferred("Bg.Popup", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_6, n));
+            w7.AddDeferred("Drop.Background", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_7, n));
+            w7.AddDeferred("Text.Primary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_8, n));
+            w7.AddDeferred("Text.Secondary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_9, n));
+            w7.AddDeferred("Text.Tertiary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_10, n));
+            w7.AddDeferred("Border.Subtle", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_11, n));
+            w7.AddDeferred("Border.Strong", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_12, n));
+            w7.AddDeferred("Accent", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_13, n));
+            w7.AddDeferred("Accent.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_14, n));
+            w7.AddDeferred("Selection", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_15, n));
+            w7.AddDeferred("Selection.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_16, n));
+            w7.AddDeferred("Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_17, n));
+            w7.AddDeferred("Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_18, n));
+            w7.AddDeferred("Danger", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_19, n));
+            w7.AddDeferred("Danger.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_20, n));
+            w7.AddDeferred("Danger.Button", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_21, n));
+            w7.AddDeferred("Danger.Button.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_22, n));
+            w7.AddDeferred("Warning.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_23, n));
+            w7.AddDeferred("Warning.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_24, n));
+            w7.AddDeferred("Warning.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_25, n));
+            w7.AddDeferred("Code.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_26, n));
+            w7.AddDeferred("Code.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_27, n));
+            w7.AddDeferred("Md.Highlight", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_28, n));
+            w7.AddDeferred("Md.Highlight.Current", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_29, n));
+            w7.AddDeferred("Segment.Active", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_30, n));
+            w7.AddDeferred("Accent.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_31, n));
+            w7.AddDeferred("Accent.Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_32, n));
             // The dark dictionary below must define the same 32 keys as this one. A key present in
             // only one variant is missing from the theme lookup when the other variant is active.
             pp1.Add(p1, (global::Avalonia.Controls.IThemeVariantProvider)(object)s2);
@@ -112,47 +112,47 @@ namespace CompiledAvaloniaXaml
             // Same key order as the light set, with factories Build_33 to Build_64. Build_N for
             // the light key at position k is Build_(N+32) here, for example Bg.Title uses Build_1
             // in light and Build_33 in dark.
-            w9.AddDeferred((object)"Bg.Title", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_33, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Bg.Nav", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_34, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Bg.List", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_35, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Bg.Editor", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_36, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Bg.Sunken", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_37, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Bg.Popup", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_38, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Drop.Background", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_39, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Text.Primary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_40, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Text.Secondary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_41, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Text.Tertiary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_42, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Border.Subtle", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_43, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Border.Strong", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_44, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Accent", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_45, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Accent.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_46, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Selection", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_47, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Selection.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_48, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_49, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_50, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Danger", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_51, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Danger.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_52, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Danger.Button", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_53, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Danger.Button.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_54, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Warning.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_55, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Warning.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_56, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Warning.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_57, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Code.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_58, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Code.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_59, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Md.Highlight", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_60, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Md.Highlight.Current", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_61, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Segment.Active", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_62, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Accent.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_63, (global::System.IServiceProvider)n));
-            w9.AddDeferred((object)"Accent.Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_64, (global::System.IServiceProvider)n));
+            w9.AddDeferred("Bg.Title", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_33, n));
+            w9.AddDeferred("Bg.Nav", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_34, n));
+            w9.AddDeferred("Bg.List", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_35, n));
+            w9.AddDeferred("Bg.Editor", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_36, n));
+            w9.AddDeferred("Bg.Sunken", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_37, n));
+            w9.AddDeferred("Bg.Popup", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_38, n));
+            w9.AddDeferred("Drop.Background", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_39, n));
+            w9.AddDeferred("Text.Primary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_40, n));
+            w9.AddDeferred("Text.Secondary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_41, n));
+            w9.AddDeferred("Text.Tertiary", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_42, n));
+            w9.AddDeferred("Border.Subtle", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_43, n));
+            w9.AddDeferred("Border.Strong", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_44, n));
+            w9.AddDeferred("Accent", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_45, n));
+            w9.AddDeferred("Accent.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_46, n));
+            w9.AddDeferred("Selection", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_47, n));
+            w9.AddDeferred("Selection.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_48, n));
+            w9.AddDeferred("Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_49, n));
+            w9.AddDeferred("Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_50, n));
+            w9.AddDeferred("Danger", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_51, n));
+            w9.AddDeferred("Danger.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_52, n));
+            w9.AddDeferred("Danger.Button", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_53, n));
+            w9.AddDeferred("Danger.Button.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_54, n));
+            w9.AddDeferred("Warning.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_55, n));
+            w9.AddDeferred("Warning.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_56, n));
+            w9.AddDeferred("Warning.Border", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_57, n));
+            w9.AddDeferred("Code.Bg", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_58, n));
+            w9.AddDeferred("Code.Text", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_59, n));
+            w9.AddDeferred("Md.Highlight", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_60, n));
+            w9.AddDeferred("Md.Highlight.Current", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_61, n));
+            w9.AddDeferred("Segment.Active", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_62, n));
+            w9.AddDeferred("Accent.Hover", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_63, n));
+            w9.AddDeferred("Accent.Pressed", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_64, n));
             // All 64 palette entries are in place before any style is built, so every
             // DynamicResource below can resolve.
             pp2.Add(p2, (global::Avalonia.Controls.IThemeVariantProvider)(object)s3);
             // The fonts sit outside the theme dictionaries, so one value serves both variants.
             // They are referenced with StaticResource, which resolves once and does not follow
             // variant changes.
-            w4.AddDeferred((object)"Font.UI", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_65, (global::System.IServiceProvider)n));
-            w4.AddDeferred((object)"Font.Mono", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_66, (global::System.IServiceProvider)n));
-            w4.AddDeferred((object)"Font.Icons", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_67, (global::System.IServiceProvider)n));
+            w4.AddDeferred("Font.UI", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_65, n));
+            w4.AddDeferred("Font.Mono", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_66, n));
+            w4.AddDeferred("Font.Icons", global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<object>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_67, n));
             // Resources are attached to the root before any style is created. The StaticResource
             // lookups for the Font.* keys in the setters below run immediately and need these
             // entries to be reachable through the parent stack.
@@ -175,7 +175,7 @@ namespace CompiledAvaloniaXaml
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx29 = n;
             // The target-property slot is set only for the duration of ProvideValue and cleared
             // right after. A stale value would mislead the next extension that reads it.
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             // StaticResource gives the resolved value itself, which is why this result is typed
             // object. DynamicResource calls below return an IBinding instead.
             object xamlIlValue29 = w14.ProvideValue((global::System.IServiceProvider)ctx29);
@@ -198,7 +198,7 @@ namespace CompiledAvaloniaXaml
             // palette without rebuilding the style.
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w18 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Primary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx30 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue30 = w18.ProvideValue((global::System.IServiceProvider)ctx30);
             n.ProvideTargetProperty = null;
             w17.Value = (object)xamlIlValue30;
@@ -212,7 +212,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w20 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w21 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Editor");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx31 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue31 = w21.ProvideValue((global::System.IServiceProvider)ctx31);
             n.ProvideTargetProperty = null;
             w20.Value = (object)xamlIlValue31;
@@ -235,7 +235,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w24 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w25 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Primary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx32 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue32 = w25.ProvideValue((global::System.IServiceProvider)ctx32);
             n.ProvideTargetProperty = null;
             w24.Value = (object)xamlIlValue32;
@@ -259,7 +259,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w29 = p5;
             global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension w30 = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension((object)"Font.UI");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx33 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             object xamlIlValue33 = w30.ProvideValue((global::System.IServiceProvider)ctx33);
             n.ProvideTargetProperty = null;
             w29.Value = xamlIlValue33;
@@ -287,7 +287,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w34 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w35 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Secondary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx34 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue34 = w35.ProvideValue((global::System.IServiceProvider)ctx34);
             n.ProvideTargetProperty = null;
             w34.Value = (object)xamlIlValue34;
@@ -313,7 +313,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w39 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w40 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Tertiary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx35 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue35 = w40.ProvideValue((global::System.IServiceProvider)ctx35);
             n.ProvideTargetProperty = null;
             w39.Value = (object)xamlIlValue35;
@@ -337,7 +337,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w44 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension w45 = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension((object)"Font.Icons");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx36 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             object xamlIlValue36 = w45.ProvideValue((global::System.IServiceProvider)ctx36);
             n.ProvideTargetProperty = null;
             w44.Value = xamlIlValue36;
@@ -366,7 +366,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w50 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w51 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Secondary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx37 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue37 = w51.ProvideValue((global::System.IServiceProvider)ctx37);
             n.ProvideTargetProperty = null;
             w50.Value = (object)xamlIlValue37;
@@ -432,7 +432,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w63 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w64 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Primary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx38 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue38 = w64.ProvideValue((global::System.IServiceProvider)ctx38);
             n.ProvideTargetProperty = null;
             w63.Value = (object)xamlIlValue38;
@@ -446,7 +446,7 @@ namespace CompiledAvaloniaXaml
             s35.Property = (AvaloniaProperty)global::Avalonia.Controls.Primitives.TemplatedControl.TemplateProperty;
             global::Avalonia.Styling.Setter w66 = s35;
             global::Avalonia.Markup.Xaml.Templates.ControlTemplate s36 = new global::Avalonia.Markup.Xaml.Templates.ControlTemplate();
-            s36.Content = (object)global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<global::Avalonia.Controls.Control>((nint)(delegate*<global::System.IServiceProvider, object>)&jy.XamlClosure_5.Build_68, (global::System.IServiceProvider)n);
+            s36.Content = global::Avalonia.Markup.Xaml.XamlIl.Runtime.XamlIlRuntimeHelpers.DeferredTransformationFactoryV3<global::Avalonia.Controls.Control>((nint)(delegate*<global::System.IServiceProvider, object>)&XamlClosure_5.Build_68, n);
             w66.Value = (object)s36;
             w65.Add((global::Avalonia.Styling.SetterBase)s35);
             n.PopParent();
@@ -504,7 +504,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w73 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w74 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx39 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue39 = w74.ProvideValue((global::System.IServiceProvider)ctx39);
             n.ProvideTargetProperty = null;
             w73.Value = (object)xamlIlValue39;
@@ -525,7 +525,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w77 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w78 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Pressed");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx40 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue40 = w78.ProvideValue((global::System.IServiceProvider)ctx40);
             n.ProvideTargetProperty = null;
             w77.Value = (object)xamlIlValue40;
@@ -549,7 +549,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w82 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w83 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx41 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue41 = w83.ProvideValue((global::System.IServiceProvider)ctx41);
             n.ProvideTargetProperty = null;
             w82.Value = (object)xamlIlValue41;
@@ -588,7 +588,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w89 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w90 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx42 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue42 = w90.ProvideValue((global::System.IServiceProvider)ctx42);
             n.ProvideTargetProperty = null;
             w89.Value = (object)xamlIlValue42;
@@ -631,7 +631,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w97 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w98 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx43 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue43 = w98.ProvideValue((global::System.IServiceProvider)ctx43);
             n.ProvideTargetProperty = null;
             w97.Value = (object)xamlIlValue43;
@@ -652,7 +652,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w101 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w102 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Pressed");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx44 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue44 = w102.ProvideValue((global::System.IServiceProvider)ctx44);
             n.ProvideTargetProperty = null;
             w101.Value = (object)xamlIlValue44;
@@ -675,7 +675,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w106 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w107 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Strong");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx45 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue45 = w107.ProvideValue((global::System.IServiceProvider)ctx45);
             n.ProvideTargetProperty = null;
             w106.Value = (object)xamlIlValue45;
@@ -694,7 +694,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w110 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w111 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Editor");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx46 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue46 = w111.ProvideValue((global::System.IServiceProvider)ctx46);
             n.ProvideTargetProperty = null;
             w110.Value = (object)xamlIlValue46;
@@ -751,7 +751,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w121 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w122 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx47 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue47 = w122.ProvideValue((global::System.IServiceProvider)ctx47);
             n.ProvideTargetProperty = null;
             w121.Value = (object)xamlIlValue47;
@@ -772,7 +772,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w125 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w126 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Pressed");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx48 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue48 = w126.ProvideValue((global::System.IServiceProvider)ctx48);
             n.ProvideTargetProperty = null;
             w125.Value = (object)xamlIlValue48;
@@ -795,7 +795,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w129 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w130 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx49 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue49 = w130.ProvideValue((global::System.IServiceProvider)ctx49);
             n.ProvideTargetProperty = null;
             w129.Value = (object)xamlIlValue49;
@@ -879,7 +879,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w145 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w146 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Segment.Active");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx50 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue50 = w146.ProvideValue((global::System.IServiceProvider)ctx50);
             n.ProvideTargetProperty = null;
             w145.Value = (object)xamlIlValue50;
@@ -900,7 +900,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w149 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w150 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx51 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue51 = w150.ProvideValue((global::System.IServiceProvider)ctx51);
             n.ProvideTargetProperty = null;
             w149.Value = (object)xamlIlValue51;
@@ -922,7 +922,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w154 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w155 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection.Border");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx52 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue52 = w155.ProvideValue((global::System.IServiceProvider)ctx52);
             n.ProvideTargetProperty = null;
             w154.Value = (object)xamlIlValue52;
@@ -949,7 +949,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w158 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w159 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx53 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue53 = w159.ProvideValue((global::System.IServiceProvider)ctx53);
             n.ProvideTargetProperty = null;
             w158.Value = (object)xamlIlValue53;
@@ -970,7 +970,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w162 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w163 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Pressed");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx54 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue54 = w163.ProvideValue((global::System.IServiceProvider)ctx54);
             n.ProvideTargetProperty = null;
             w162.Value = (object)xamlIlValue54;
@@ -1030,7 +1030,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w174 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w175 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx55 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue55 = w175.ProvideValue((global::System.IServiceProvider)ctx55);
             n.ProvideTargetProperty = null;
             w174.Value = (object)xamlIlValue55;
@@ -1043,7 +1043,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w176 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w177 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx56 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue56 = w177.ProvideValue((global::System.IServiceProvider)ctx56);
             n.ProvideTargetProperty = null;
             w176.Value = (object)xamlIlValue56;
@@ -1065,7 +1065,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w181 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w182 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx57 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue57 = w182.ProvideValue((global::System.IServiceProvider)ctx57);
             n.ProvideTargetProperty = null;
             w181.Value = (object)xamlIlValue57;
@@ -1090,7 +1090,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w185 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w186 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx58 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue58 = w186.ProvideValue((global::System.IServiceProvider)ctx58);
             n.ProvideTargetProperty = null;
             w185.Value = (object)xamlIlValue58;
@@ -1111,7 +1111,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w189 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w190 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Pressed");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx59 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue59 = w190.ProvideValue((global::System.IServiceProvider)ctx59);
             n.ProvideTargetProperty = null;
             w189.Value = (object)xamlIlValue59;
@@ -1181,7 +1181,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w203 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w204 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Editor");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx60 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue60 = w204.ProvideValue((global::System.IServiceProvider)ctx60);
             n.ProvideTargetProperty = null;
             w203.Value = (object)xamlIlValue60;
@@ -1195,7 +1195,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w206 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w207 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Subtle");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx61 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue61 = w207.ProvideValue((global::System.IServiceProvider)ctx61);
             n.ProvideTargetProperty = null;
             w206.Value = (object)xamlIlValue61;
@@ -1277,7 +1277,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w222 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w223 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Text.Primary");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx62 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue62 = w223.ProvideValue((global::System.IServiceProvider)ctx62);
             n.ProvideTargetProperty = null;
             w222.Value = (object)xamlIlValue62;
@@ -1389,7 +1389,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w245 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w246 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx63 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue63 = w246.ProvideValue((global::System.IServiceProvider)ctx63);
             n.ProvideTargetProperty = null;
             w245.Value = (object)xamlIlValue63;
@@ -1402,7 +1402,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w247 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w248 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection.Border");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx64 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue64 = w248.ProvideValue((global::System.IServiceProvider)ctx64);
             n.ProvideTargetProperty = null;
             w247.Value = (object)xamlIlValue64;
@@ -1425,7 +1425,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w251 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w252 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx65 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue65 = w252.ProvideValue((global::System.IServiceProvider)ctx65);
             n.ProvideTargetProperty = null;
             w251.Value = (object)xamlIlValue65;
@@ -1446,7 +1446,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w255 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w256 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx66 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue66 = w256.ProvideValue((global::System.IServiceProvider)ctx66);
             n.ProvideTargetProperty = null;
             w255.Value = (object)xamlIlValue66;
@@ -1469,7 +1469,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w259 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w260 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx67 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue67 = w260.ProvideValue((global::System.IServiceProvider)ctx67);
             n.ProvideTargetProperty = null;
             w259.Value = (object)xamlIlValue67;
@@ -1500,7 +1500,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w265 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w266 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Editor");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx68 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue68 = w266.ProvideValue((global::System.IServiceProvider)ctx68);
             n.ProvideTargetProperty = null;
             w265.Value = (object)xamlIlValue68;
@@ -1522,7 +1522,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w270 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w271 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Subtle");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx69 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue69 = w271.ProvideValue((global::System.IServiceProvider)ctx69);
             n.ProvideTargetProperty = null;
             w270.Value = (object)xamlIlValue69;
@@ -1555,7 +1555,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w276 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w277 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Danger.Button");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx70 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue70 = w277.ProvideValue((global::System.IServiceProvider)ctx70);
             n.ProvideTargetProperty = null;
             w276.Value = (object)xamlIlValue70;
@@ -1586,7 +1586,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w282 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w283 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Danger.Button.Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx71 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue71 = w283.ProvideValue((global::System.IServiceProvider)ctx71);
             n.ProvideTargetProperty = null;
             w282.Value = (object)xamlIlValue71;
@@ -1609,7 +1609,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w287 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w288 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Editor");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx72 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue72 = w288.ProvideValue((global::System.IServiceProvider)ctx72);
             n.ProvideTargetProperty = null;
             w287.Value = (object)xamlIlValue72;
@@ -1622,7 +1622,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w289 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w290 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Subtle");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx73 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue73 = w290.ProvideValue((global::System.IServiceProvider)ctx73);
             n.ProvideTargetProperty = null;
             w289.Value = (object)xamlIlValue73;
@@ -1644,7 +1644,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w294 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w295 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx74 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue74 = w295.ProvideValue((global::System.IServiceProvider)ctx74);
             n.ProvideTargetProperty = null;
             w294.Value = (object)xamlIlValue74;
@@ -1657,7 +1657,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w296 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w297 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection.Border");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx75 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue75 = w297.ProvideValue((global::System.IServiceProvider)ctx75);
             n.ProvideTargetProperty = null;
             w296.Value = (object)xamlIlValue75;
@@ -1700,7 +1700,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w305 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w306 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Selection");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx76 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue76 = w306.ProvideValue((global::System.IServiceProvider)ctx76);
             n.ProvideTargetProperty = null;
             w305.Value = (object)xamlIlValue76;
@@ -1713,7 +1713,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w307 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w308 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx77 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue77 = w308.ProvideValue((global::System.IServiceProvider)ctx77);
             n.ProvideTargetProperty = null;
             w307.Value = (object)xamlIlValue77;
@@ -1734,7 +1734,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w311 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w312 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx78 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue78 = w312.ProvideValue((global::System.IServiceProvider)ctx78);
             n.ProvideTargetProperty = null;
             w311.Value = (object)xamlIlValue78;
@@ -1755,7 +1755,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w315 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w316 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx79 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue79 = w316.ProvideValue((global::System.IServiceProvider)ctx79);
             n.ProvideTargetProperty = null;
             w315.Value = (object)xamlIlValue79;
@@ -1778,7 +1778,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w319 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w320 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Danger");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx80 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue80 = w320.ProvideValue((global::System.IServiceProvider)ctx80);
             n.ProvideTargetProperty = null;
             w319.Value = (object)xamlIlValue80;
@@ -1799,7 +1799,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w323 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w324 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Danger");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx81 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue81 = w324.ProvideValue((global::System.IServiceProvider)ctx81);
             n.ProvideTargetProperty = null;
             w323.Value = (object)xamlIlValue81;
@@ -1823,7 +1823,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w328 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w329 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Bg.Popup");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx82 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue82 = w329.ProvideValue((global::System.IServiceProvider)ctx82);
             n.ProvideTargetProperty = null;
             w328.Value = (object)xamlIlValue82;
@@ -1837,7 +1837,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w331 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w332 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Subtle");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx83 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue83 = w332.ProvideValue((global::System.IServiceProvider)ctx83);
             n.ProvideTargetProperty = null;
             w331.Value = (object)xamlIlValue83;
@@ -1866,7 +1866,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w337 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension w338 = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension((object)"Font.UI");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx84 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             object xamlIlValue84 = w338.ProvideValue((global::System.IServiceProvider)ctx84);
             n.ProvideTargetProperty = null;
             w337.Value = xamlIlValue84;
@@ -1902,7 +1902,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w343 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w344 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Border.Subtle");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx85 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue85 = w344.ProvideValue((global::System.IServiceProvider)ctx85);
             n.ProvideTargetProperty = null;
             w343.Value = (object)xamlIlValue85;
@@ -1924,7 +1924,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w348 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension w349 = new global::Avalonia.Markup.Xaml.MarkupExtensions.StaticResourceExtension((object)"Font.UI");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx86 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             object xamlIlValue86 = w349.ProvideValue((global::System.IServiceProvider)ctx86);
             n.ProvideTargetProperty = null;
             w348.Value = xamlIlValue86;
@@ -1951,7 +1951,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w353 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w354 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Hover");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx87 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue87 = w354.ProvideValue((global::System.IServiceProvider)ctx87);
             n.ProvideTargetProperty = null;
             w353.Value = (object)xamlIlValue87;
@@ -1975,7 +1975,7 @@ namespace CompiledAvaloniaXaml
             global::Avalonia.Styling.Setter w358 = p4;
             global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension w359 = new global::Avalonia.Markup.Xaml.MarkupExtensions.DynamicResourceExtension((object)"Accent.Text");
             XamlIlContext.Context<Avalonia.Styling.Styles> ctx88 = n;
-            n.ProvideTargetProperty = XamlIlHelpers.bob();
+            n.ProvideTargetProperty = XamlIlHelpers.SetterValueProperty();
             global::Avalonia.Data.IBinding xamlIlValue88 = w359.ProvideValue((global::System.IServiceProvider)ctx88);
             n.ProvideTargetProperty = null;
             w358.Value = (object)xamlIlValue88;

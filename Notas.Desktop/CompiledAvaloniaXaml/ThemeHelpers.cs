@@ -1,5 +1,5 @@
 // Helpers for the compiled theme (Theme.axaml.cs): the XamlIl context and helpers that the XAML
-// compiler would generate beside it, and the jy builders for the palettes, fonts and Button template.
+// compiler would generate beside it, and the Theme builders for the palettes, fonts and Button template.
 // XamlIlContext and XamlIlHelpers sit in the global namespace: inside CompiledAvaloniaXaml they would
 // clash with the copies the XAML compiler emits into this assembly and into Avalonia's own.
 using System;
@@ -90,18 +90,17 @@ internal static class XamlIlHelpers
     private static IPropertyInfo? setterValue;
 
     /// <summary>The Setter.Value property, the target of every markup extension in a setter.</summary>
-    public static IPropertyInfo bob() => setterValue ??=
+    public static IPropertyInfo SetterValueProperty() => setterValue ??=
         new ClrPropertyInfo("Value", target => ((Setter)target).Value, (target, value) => ((Setter)target).Value = value, typeof(object));
 }
 
-#pragma warning disable CS8981 // the generated names are lower case
 namespace CompiledAvaloniaXaml
 {
-    public partial class jy
+    public partial class Theme
     {
-        private sealed class ke : IAvaloniaXamlIlXmlNamespaceInfoProvider
+        private sealed class NamespaceInfo : IAvaloniaXamlIlXmlNamespaceInfoProvider
         {
-            public static readonly IAvaloniaXamlIlXmlNamespaceInfoProvider Singleton = new ke();
+            public static readonly IAvaloniaXamlIlXmlNamespaceInfoProvider Singleton = new NamespaceInfo();
             public IReadOnlyDictionary<string, IReadOnlyList<AvaloniaXamlIlXmlNamespaceInfo>> XmlNamespaces { get; } =
                 new Dictionary<string, IReadOnlyList<AvaloniaXamlIlXmlNamespaceInfo>>();
         }
