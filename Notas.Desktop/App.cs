@@ -3,7 +3,6 @@ using Avalonia.Markup.Xaml.Styling;
 using Avalonia.Markup.Xaml.XamlIl.Runtime;
 using Avalonia.Styling;
 using Avalonia.Themes.Fluent;
-using Notas.Application;
 using Notas.Desktop.ViewModels;
 using Notas.Infrastructure;
 
@@ -58,7 +57,7 @@ public sealed class App : Avalonia.Application
         await store.InitializeAsync();
         await DemoLibrary.SeedAsync(store);
         await MainViewModel.RecoverDraftsAsync(store);
-        if (settings.Load().AutomaticTrashCleanup) await ((INoteStore)store).PurgeTrashAsync(DateTimeOffset.Now.AddDays(-30));
+        if (settings.Load().AutomaticTrashCleanup) await store.PurgeTrashAsync(DateTimeOffset.Now.AddDays(-30));
         return new MainWindow(store, settings, exitAfterCapture, captureDirectory);
     }
 }

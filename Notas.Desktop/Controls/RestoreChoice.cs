@@ -2,7 +2,7 @@ using Notas.Infrastructure;
 
 namespace Notas.Desktop.Controls;
 
-/// <summary>A visszaállításhoz választott cél és beállítások.</summary>
+/// <summary>The destination and options chosen for a restore.</summary>
 public sealed record RestoreChoice(
     RestoreDestination Destination,
     bool PreBackup,
