@@ -76,7 +76,7 @@ public partial class MainWindow : Window
             // The session is released before copying and only re-acquired in the finally block if
             // this window stays open.
             librarySession?.Dispose();librarySession=null;
-            await Task.Run(async()=>await BackupRestore.RestoreAsync(sqlite.FolderPath,destination));
+            await Task.Run(async()=>await BackupRestore.RestoreAsync(sqlite.LibraryPath,destination));
             var next=preferences with{LibraryLocation=destination};settings.Save(next);preferences=next;
             var replacement=new MainWindow(new SqliteNoteStore(destination,true),settings,false,null);
             if(Avalonia.Application.Current?.ApplicationLifetime is Avalonia.Controls.ApplicationLifetimes.IClassicDesktopStyleApplicationLifetime desktop)

@@ -29,7 +29,6 @@ public sealed partial class SqliteNoteStore : INoteStore
     }
 
     public string LibraryPath { get; }
-    public string FolderPath => LibraryPath;
     internal string DatabasePath => Path.Combine(LibraryPath, DatabaseName);
 
     /// <summary>

@@ -227,12 +227,12 @@ public sealed class TransferTests : IDisposable
         using var session = store.AcquireSession();
         var before = Directory.GetFiles(store.LibraryPath, "*", SearchOption.AllDirectories).Select(x => (x, File.GetLastWriteTimeUtc(x))).ToArray();
         var destination = Path.Combine(root, "novo", "Notas-biblioteca");
-        var result = await BackupRestore.RestoreAsync(store.FolderPath, destination);
+        var result = await BackupRestore.RestoreAsync(store.LibraryPath, destination);
         Assert.Equal((destination, 7, 1, 1, (Preferences?)null, false), (result.LibraryPath, result.NoteCount, result.TrashCount, result.AttachmentCount, result.BackupPreferences, result.LegacyBackup));
         Assert.Equal(7, Directory.GetFiles(Path.Combine(destination, "notes"), "*.md").Length);
         Assert.False(File.Exists(Path.Combine(destination, "sessao.lock")));
         Assert.Equal(before, Directory.GetFiles(store.LibraryPath, "*", SearchOption.AllDirectories).Select(x => (x, File.GetLastWriteTimeUtc(x))));
-        await Assert.ThrowsAsync<IOException>(() => BackupRestore.RestoreAsync(store.FolderPath, destination));
+        await Assert.ThrowsAsync<IOException>(() => BackupRestore.RestoreAsync(store.LibraryPath, destination));
         Assert.True(File.Exists(Path.Combine(destination, "notas.db")));
 
         var evil = Path.Combine(root, "mau.zip");
