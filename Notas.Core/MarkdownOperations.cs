@@ -43,13 +43,13 @@ public static class MarkdownOperations
         if (caret - first < bodyStart || caret - first > current.Length) return null;
         // An empty item ends the list: the marker line is replaced by its indent alone.
         if (string.IsNullOrWhiteSpace(match.Groups["body"].Value)) return (first, current.Length, match.Groups["indent"].Value);
-        var marker2 = match.Groups["marker"].Value;
+        var listMarker = match.Groups["marker"].Value;
         // Ordered markers are incremented; int.MaxValue is refused because adding one would
         // overflow.
-        if (char.IsDigit(marker2[0])) { if (!int.TryParse(marker2[..^1], out var number) || number == int.MaxValue) return null; marker2 = (number + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + marker2[^1]; }
+        if (char.IsDigit(listMarker[0])) { if (!int.TryParse(listMarker[..^1], out var number) || number == int.MaxValue) return null; listMarker = (number + 1).ToString(System.Globalization.CultureInfo.InvariantCulture) + listMarker[^1]; }
         // Any CRLF in the text makes the inserted break CRLF too.
         var lineEnding = source.Contains("\r\n", StringComparison.Ordinal) ? "\r\n" : "\n";
-        return (caret, 0, lineEnding + match.Groups["indent"].Value + marker2 + " " + (match.Groups["task"].Success ? "[ ] " : ""));
+        return (caret, 0, lineEnding + match.Groups["indent"].Value + listMarker + " " + (match.Groups["task"].Success ? "[ ] " : ""));
     }
 
     public static (string Text, int Start, int Length) Wrap(string source, int start, int length, string prefix, string suffix, string placeholder)

@@ -36,7 +36,7 @@ public sealed record Note(string Id, string Title, string Markdown, string? Fold
     {
         get
         {
-            var text = string.Join(" ", MarkdownText.PlainText(Markdown).Split((char[])['\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
+            var text = string.Join(" ", MarkdownText.PlainText(Markdown).Split(['\n', '\r', '\t'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
             return text.Length > 160 ? text[..160].TrimEnd() + "…" : text;
         }
     }

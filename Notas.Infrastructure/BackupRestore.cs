@@ -47,9 +47,9 @@ public static class BackupRestore
             var trash = await store.GetNotesAsync(true);
             foreach (var note in notes.Concat(trash)) AttachmentReferences.Validate(note.Markdown, destination);
             if (!Directory.Exists(Path.Combine(destination, "notes"))) await store.WriteMarkdownCopiesAsync(cancellationToken);
-            var preferences = Path.Combine(destination, SqliteNoteStore.PreferencesName);
+            var preferencesPath = Path.Combine(destination, SqliteNoteStore.PreferencesName);
             return new LibraryRestoreResult(destination, notes.Count, trash.Count, (await store.GetAttachmentCountsAsync()).Values.Sum(),
-                File.Exists(preferences) ? await BackupPreferencesFile.ReadAsync(preferences, cancellationToken) : null, legacy);
+                File.Exists(preferencesPath) ? await BackupPreferencesFile.ReadAsync(preferencesPath, cancellationToken) : null, legacy);
         }
         catch
         {

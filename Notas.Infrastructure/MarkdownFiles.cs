@@ -48,10 +48,10 @@ public static class MarkdownFiles
         // collapsed by start offset before splicing.
         foreach (var replacement in document.Descendants<Markdig.Syntax.Inlines.LinkInline>()
                      .Where(x => x.Url is not null && urls.ContainsKey(x.Url) && x.UrlSpan.Start >= 0 && x.UrlSpan.Length > 0)
-                     .Select(x => (x.UrlSpan, urls[x.Url!]))
+                     .Select(x => (x.UrlSpan, Url: urls[x.Url!]))
                      .Concat(document.Descendants<Markdig.Syntax.LinkReferenceDefinition>()
                          .Where(x => x.Url is not null && urls.ContainsKey(x.Url))
-                         .Select(x => (x.UrlSpan, urls[x.Url!])))
+                         .Select(x => (x.UrlSpan, Url: urls[x.Url!])))
                      .DistinctBy(x => x.UrlSpan.Start)
                      .OrderByDescending(x => x.UrlSpan.Start))
         {
@@ -60,7 +60,7 @@ public static class MarkdownFiles
             if (replacement.UrlSpan.End < markdown.Length)
             {
                 markdown = markdown.Remove(replacement.UrlSpan.Start, replacement.UrlSpan.Length)
-                    .Insert(replacement.UrlSpan.Start, replacement.Item2);
+                    .Insert(replacement.UrlSpan.Start, replacement.Url);
             }
         }
 

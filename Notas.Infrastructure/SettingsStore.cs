@@ -57,7 +57,7 @@ public sealed class SettingsStore(string root)
         }
         if (!File.Exists(path)) return new Preferences();
         // Files over 256 KiB (262144 bytes) are refused before they are read into memory.
-        if (new FileInfo(path).Length > 256L * 1024)
+        if (new FileInfo(path).Length > BackupPreferencesFile.MaximumBytes)
             throw new IOException("Arquivo de preferências grande demais para o backup.");
         try
         {
