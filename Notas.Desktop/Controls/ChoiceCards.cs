@@ -8,6 +8,8 @@ using System.Collections.Generic;
 
 namespace Notas.Desktop.Controls;
 
+public sealed record CardChoice(string Title, string Description, bool Enabled = true);
+
 // Escolha exclusiva em tratamento de cartão: lista vertical por padrão; compacta usa layout horizontal.
 public sealed class ChoiceCards : StackPanel
 {

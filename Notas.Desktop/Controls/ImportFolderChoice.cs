@@ -23,12 +23,3 @@ namespace Notas.Desktop.Controls;
 public sealed record ImportFolderChoice(
     string? ParentId,
     bool CopyAttachments);
-
-/// <summary>
-/// Value equality covers Start, Length and Style, so the same range with different styles counts as
-/// distinct spans.
-/// </summary>
-public sealed record MarkdownSyntaxSpan(
-    int Start,
-    int Length,
-    MarkdownStyle Style);

@@ -114,3 +114,12 @@ public sealed class MarkdownHighlighting : DocumentColorizingTransformer
 }
 
 public enum MarkdownStyle { Heading, Strong, Emphasis, Strikethrough, Code, Link, Quote, ListMarker }
+
+/// <summary>
+/// Value equality covers Start, Length and Style, so the same range with different styles counts as
+/// distinct spans.
+/// </summary>
+public sealed record MarkdownSyntaxSpan(
+    int Start,
+    int Length,
+    MarkdownStyle Style);

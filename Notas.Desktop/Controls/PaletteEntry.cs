@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 namespace Notas.Desktop.Controls;
-public sealed record CardChoice(string Title, string Description, bool Enabled = true);
 public sealed record PaletteEntry(
     string Label, string Kind, Func<Task> Execute, string Shortcut = "", string Glyph = "")
 {
