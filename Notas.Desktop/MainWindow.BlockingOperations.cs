@@ -64,7 +64,7 @@ public partial class MainWindow : Window
             dialog.Actions.Children.Add(cancel);
             // The dialog refuses to close until finishing is set, so the user cannot dismiss it
             // mid-restore; only the Cancel button stops the work.
-            var finishing=false;EventHandler<WindowClosingEventArgs>? guard=(_,e)=>{if(!finishing)e.Cancel=true;};dialog.Closing+=guard;
+            var finishing=false;dialog.Closing+=(_,e)=>{if(!finishing)e.Cancel=true;};
             var task=dialog.ShowDialog(this);
             var progress=new Progress<RestoreProgress>(p=>Dispatcher.UIThread.Post(()=>status.Text=p.Message));
             Exception? inner=null;
@@ -136,8 +136,7 @@ public partial class MainWindow : Window
                     vm.Context="all";vm.ContextId=null;vm.Filter="";vm.TagFilter=null;vm.ListTitle="Todas as notas";await vm.RefreshAsync();
                     // Falls back to the first note when the previously open note no longer exists
                     // after the restore; previous is null if nothing was open.
-                    var note=vm.Notes.FirstOrDefault(n=>n.Id==previous)??vm.Notes.FirstOrDefault();
-                    vm.Selected=note??vm.Notes.FirstOrDefault();await OpenNote(vm.Selected);
+                    vm.Selected=vm.Notes.FirstOrDefault(n=>n.Id==previous)??vm.Notes.FirstOrDefault();await OpenNote(vm.Selected);
                     if(preferencesApplied)
                     {
                         Width=preferences.Width;Height=preferences.Height;UpdateLayoutMode();
@@ -170,7 +169,7 @@ public partial class MainWindow : Window
         dialog.Body.Children.Add(new TextBlock{Text="Os itens concluídos serão mantidos em caso de cancelamento.",TextWrapping=TextWrapping.Wrap});
         dialog.Body.Children.Add(new ProgressBar{IsIndeterminate=true,IsVisible=!preferences.ReduceMotion});
         dialog.Actions.Children.Add(cancel);
-        var finishing=false;EventHandler<WindowClosingEventArgs>? guard=(_,e)=>{if(!finishing)e.Cancel=true;};dialog.Closing+=guard;
+        var finishing=false;dialog.Closing+=(_,e)=>{if(!finishing)e.Cancel=true;};
         var task=dialog.ShowDialog(this);TransferReport? report=null;Exception? failure=null;
         try
         {

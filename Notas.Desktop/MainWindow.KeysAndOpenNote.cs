@@ -212,20 +212,19 @@ public partial class MainWindow
     /// </summary>
     private async Task OpenNote(Note? note)
     {
-        var actualNote = note;
         if (this.selecting)
             return;
         this.selecting = true;
         this.NoteList.IsEnabled = false;
         try
         {
-            await this.vm.OpenAsync(actualNote);
+            await this.vm.OpenAsync(note);
             this.ClearDropPreview();
-            if (actualNote is not null)
+            if (note is not null)
             {
                 // Selection is re-pointed at the instance now in the list, since opening may have
                 // reloaded it.
-                var current = this.vm.Notes.FirstOrDefault(candidate => candidate.Id == actualNote.Id);
+                var current = this.vm.Notes.FirstOrDefault(candidate => candidate.Id == note.Id);
                 if (current is not null)
                     this.vm.Selected = current;
             }
@@ -239,10 +238,10 @@ public partial class MainWindow
             // Trashed notes are read-only and shown in read mode.
             this.Editor.IsReadOnly = this.vm.Trash;
             this.TitleInput.IsReadOnly = this.vm.Trash;
-            this.EmptyPanel.IsVisible = actualNote is null;
-            this.TrashNotice.IsVisible = this.vm.Trash && actualNote is not null;
-            if (actualNote is not null && this.vm.Trash)
-                this.TrashDescription.Text = TrashPresentation.Description(actualNote, this.vm.Folders, this.preferences.AutomaticTrashCleanup, DateTimeOffset.Now);
+            this.EmptyPanel.IsVisible = note is null;
+            this.TrashNotice.IsVisible = this.vm.Trash && note is not null;
+            if (note is not null && this.vm.Trash)
+                this.TrashDescription.Text = TrashPresentation.Description(note, this.vm.Folders, this.preferences.AutomaticTrashCleanup, DateTimeOffset.Now);
             if (this.vm.Trash)
                 this.SetMode("Ler");
             this.UpdateHeader();
@@ -255,7 +254,7 @@ public partial class MainWindow
         {
             // On failure the selection is restored to the matching list entry, or null, before
             // rethrowing.
-            this.vm.Selected = this.vm.Notes.FirstOrDefault(candidate => candidate.Id == actualNote?.Id);
+            this.vm.Selected = this.vm.Notes.FirstOrDefault(candidate => candidate.Id == note?.Id);
             throw;
         }
         finally
