@@ -24,7 +24,7 @@ public partial class MainWindow : Window
     {
         // The timer is stopped for the whole run so that it cannot change the window between
         // captures. Nothing in this method starts it again.
-        timer.Stop();
+        captureTimer.Stop();
         // Every piece of state that the run changes is snapshotted here, so that the finally block
         // can put the user's session back exactly as it was.
         var oldPreferences = preferences;
@@ -99,7 +99,7 @@ public partial class MainWindow : Window
                 // TranslatePoint returns null if the button is not in this visual tree. That is
                 // why SettingsToggleButton and WindowShellDisplacement are nullable in the report.
                 var point = CommandsButton.TranslatePoint(new Point(), this);
-                File.WriteAllText(Path.Combine(directory, "window-chrome.json"), System.Text.Json.JsonSerializer.Serialize(new {
+                File.WriteAllText(Path.Combine(captureDirectory, "window-chrome.json"), System.Text.Json.JsonSerializer.Serialize(new {
                     WindowState = WindowState.ToString(),
                     WindowWidth = Bounds.Width, WindowHeight = Bounds.Height, RenderScaling,
                     OpenWindows = OwnedWindows.OfType<QuickNoteWindow>().Count(),

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
     Task RemoveAttachmentAsync(Attachment file)=>Guard(async()=>{
         if(vm.Current==null)return;
         if(!await vm.FlushLatestAsync())return;
-        bool ok=await Dialog("Remover anexo?",new TextBlock{Text="O arquivo será excluído permanentemente. A remoção será recusada se o texto atual ainda o utilizar. Versões antigas guardam o texto, mas não recuperam anexos removidos.",TextWrapping=TextWrapping.Wrap},"Excluir anexo");if(!ok)return;
+        if(!await Dialog("Remover anexo?",new TextBlock{Text="O arquivo será excluído permanentemente. A remoção será recusada se o texto atual ainda o utilizar. Versões antigas guardam o texto, mas não recuperam anexos removidos.",TextWrapping=TextWrapping.Wrap},"Excluir anexo"))return;
         await vm.Store.RemoveAttachmentAsync(vm.Current.Id,file.Id);await vm.RefreshAsync();await LoadAttachments();ShowToast("Anexo removido.");
     });
     async void Undo(object? s,RoutedEventArgs e)
@@ -49,7 +49,7 @@ public partial class MainWindow : Window
                 else await vm.Store.RestoreAsync(n.Id);
             await vm.OpenAsync(null);await vm.RefreshAsync();await OpenNote(vm.Notes.FirstOrDefault());ShowToast("Ação desfeita.");});
     }
-    async Task<string?> PickPreferredLocationParentAsync()
+    async Task<string?> PickNewLibraryLocationAsync()
     {
         var destination=await StorageProvider.OpenFolderPickerAsync(new(){Title="Onde armazenar a nova biblioteca?"});
         var parent=destination.FirstOrDefault()?.TryGetLocalPath();
@@ -61,7 +61,7 @@ public partial class MainWindow : Window
     {
         var sqlite=vm.Store as SqliteNoteStore;
         if(sqlite==null||!await vm.FlushLatestAsync())return;
-        destination??=await PickPreferredLocationParentAsync();
+        destination??=await PickNewLibraryLocationAsync();
         if(destination==null)return;
         if(!await Dialog("Alterar local da biblioteca",new TextBlock{Text="Uma cópia será validada antes de usar o novo local. A biblioteca antiga e rascunhos serão preservados. Feche outras janelas desta biblioteca.\n\n"+destination,TextWrapping=TextWrapping.Wrap},"Copiar e alterar"))return;
         restoringLibrary=true;Workspace.IsEnabled=false;CommandsButton.IsEnabled=false;
@@ -104,9 +104,9 @@ public partial class MainWindow : Window
         var picked=chosenArchive!=null?Array.Empty<IStorageFile>():await StorageProvider.OpenFilePickerAsync(new(){Title="Escolher backup do Notas",FileTypeFilter=new[]{new FilePickerFileType("Backup ZIP"){Patterns=new[]{"*.zip"}}}});
         var archive=chosenArchive??picked.FirstOrDefault()?.TryGetLocalPath();
         if(archive==null)return;
-        var destination=await PickPreferredLocationParentAsync();
+        var destination=await PickNewLibraryLocationAsync();
         if(destination==null)return;
-        LostCorruptedLibrarySession();
+        ReleaseLibraryForRestore();
         WindowStartupState state;
         // Any failure to obtain the startup state is treated as no library, so the current store's
         // session is acquired again below.
@@ -144,7 +144,7 @@ public partial class MainWindow : Window
             await Guard(()=>{ApplyPreferences();return Task.CompletedTask;});await OpenNote(vm.Notes.FirstOrDefault());
             // Sets the saved baseline to the freshly opened text so the restored note does not
             // look edited.
-            savedText=Editor.Text??"";savedBodyHash??=Vm.Hash(savedText);
+            savedText=Editor.Text??"";savedBodyHash??=TextHash.Sha256Hex(savedText);
             UpdateHeader();RenderPreview();
             if(replaced!=null)await replaced.DisposeAsync();
             ShowToast("Biblioteca restaurada.");

@@ -11,22 +11,22 @@ namespace Notas.Desktop;
 public partial class MainWindow
 {
     // Starts the screenshot run once the window is open and loaded; the run stops it, so it fires once.
-    private readonly DispatcherTimer timer = new() { Interval = TimeSpan.FromMilliseconds(400) };
+    private readonly DispatcherTimer captureTimer = new() { Interval = TimeSpan.FromMilliseconds(400) };
     private readonly bool exitAfterCapture;
-    private readonly string directory;
+    private readonly string captureDirectory;
 
     private void WireQuickNotes()
     {
-        timer.Tick += (_, _) => RunLandingCapture();
+        captureTimer.Tick += (_, _) => RunLandingCapture();
         // The tray icon and the hotkey need the shown window (the hotkey takes its handle).
         Opened += async (_, _) =>
         {
             desktopReady = true;
             ApplyTray();
             ApplyGlobalHotkey();
-            if (directory.Length == 0) return;
+            if (captureDirectory.Length == 0) return;
             await Starting;
-            timer.Start();
+            captureTimer.Start();
         };
         Closed += (_, _) =>
         {
@@ -58,7 +58,7 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Renders the window, once its size and layout have settled, to directory/name.png at scale
+    /// Renders the window, once its size and layout have settled, to captureDirectory/name.png at scale
     /// (2 for the "-2x" pictures).
     /// </summary>
     private async Task Capture(string name, double scale = 1)
@@ -72,7 +72,7 @@ public partial class MainWindow
         var size = Bounds.Size;
         using var bitmap = new RenderTargetBitmap(new PixelSize((int)Math.Round(size.Width * scale), (int)Math.Round(size.Height * scale)), new Vector(96 * scale, 96 * scale));
         bitmap.Render(this);
-        bitmap.Save(Path.Combine(directory, name + ".png"));
+        bitmap.Save(Path.Combine(captureDirectory, name + ".png"));
     }
 
     /// <summary>Shows or removes the tray icon as preferences.TrayEnabled says.</summary>

@@ -400,10 +400,10 @@ public partial class MainWindow
     /// <summary>How a window stands towards its library when a restore starts.</summary>
     private enum WindowStartupState { NoLibrary }
 
-    private static class Vm
+    private static class TextHash
     {
         /// <summary>A SHA-256 of the text, in hex.</summary>
-        public static string Hash(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+        public static string Sha256Hex(string text) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
     }
 
     /// <summary>When set, keeps the session and tells the restore how the window stands; unset, the session is taken again.</summary>
@@ -420,7 +420,7 @@ public partial class MainWindow
     /// Lets go of the library before a restore into a new location: the work area, the commands
     /// and the timers stop until the new library is open or the old one is taken back.
     /// </summary>
-    private void LostCorruptedLibrarySession()
+    private void ReleaseLibraryForRestore()
     {
         restoringLibrary = true;
         Workspace.IsEnabled = false;

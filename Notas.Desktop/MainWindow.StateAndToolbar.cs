@@ -50,7 +50,7 @@ public partial class MainWindow : Window
     private Control? searchReturnFocus;
     private bool openingSearch;
     private bool closingPending;
-    private readonly string libraryLabel;
+    private readonly string libraryPath;
     private AutomaticBackups automaticBackups;
     private readonly DispatcherTimer automaticBackupTimer;
     private Task automaticBackupTask = Task.CompletedTask;
@@ -85,7 +85,7 @@ public partial class MainWindow : Window
         if (LibraryDrawer.IsVisible) { AllButton.Focus(); return; }
         // Each entry pairs the control to focus with the area whose focus-within marks it as the
         // current stop; only effectively visible areas join, so collapsed panes are skipped.
-        var controls = new List<(Control Button, Control Area)>();
+        var controls = new List<(Control Target, Control Area)>();
         if (LibraryContent.IsEffectivelyVisible) controls.Add((AllButton, LibraryContent));
         else if (libraryRail is { IsEffectivelyVisible: true } rail && rail.Children.OfType<Button>().FirstOrDefault() is { } railButton) controls.Add((railButton, rail));
         if (ListPane.IsEffectivelyVisible) controls.Add((NoteList, ListPane));
@@ -100,14 +100,14 @@ public partial class MainWindow : Window
         int next = current < 0 ? (reverse ? controls.Count - 1 : 0) : (current + (reverse ? -1 : 1) + controls.Count) % controls.Count;
         // The search panel, the editor and the list need their inner input (the list its selected
         // or first row) focused rather than the outer control.
-        if (controls[next].Button == SearchPanel) SearchPanel.FocusQuery();
-        else if (controls[next].Button == Editor) Editor.TextArea.Focus();
-        else if (controls[next].Button == NoteList)
+        if (controls[next].Target == SearchPanel) SearchPanel.FocusQuery();
+        else if (controls[next].Target == Editor) Editor.TextArea.Focus();
+        else if (controls[next].Target == NoteList)
         {
             if (NoteList.SelectedIndex >= 0) NoteList.ScrollIntoView(NoteList.SelectedIndex);
             (NoteList.ContainerFromIndex(NoteList.SelectedIndex) ?? NoteList.GetRealizedContainers().FirstOrDefault(x => x.IsEnabled))?.Focus();
         }
-        else controls[next].Button.Focus();
+        else controls[next].Target.Focus();
     }
 
     private void ConfigureAccessibility()
